@@ -141,7 +141,7 @@ namespace CommonClassLibrary
         {
             // This is the angle's distance from the nearest horizontal axis, which is 90 minus its
             // distance from the nearest vertical axis. For example, 120 gives 60, 200 gives 20,
-            // and 300 gives 30. Input is expected to be in 0..360.
+            // and 300 gives 60. Input is expected to be in 0..360.
             int iAcuteAngle;//锐角
             if (iAngle <= 90)
             {

@@ -2,6 +2,7 @@ namespace CommonClassLibrary
 {
     using System;
     using System.Windows;
+    using static System.Windows.FrameworkElement;
     using System.Windows.Controls;
     using System.Windows.Media;
     using System.Windows.Media.Animation;

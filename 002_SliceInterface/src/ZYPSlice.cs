@@ -43,12 +43,12 @@ namespace SliceInterface
     }
 
     /// <summary>
-    /// Implements the slide interface on top of ZYSlide. Tile coordinates passed in are relative to
+    /// Implements the slide interface on top of DorlaZa. Tile coordinates passed in are relative to
     /// the ROI and are shifted into whole-slide tile indices here.
     /// </summary>
     public class ZYPSlice:SlideBaseClass
     {
-        private ZYSlide.ZYSlideInterface ZYSlide = new ZYSlide.ZYSlideInterface();
+        private DorlaZa ZYSlide = new DorlaZa();
         public string strSlidePath { get; set; }
         /// <summary>
         /// 获取玻片缩略图
@@ -322,7 +322,7 @@ namespace SliceInterface
             {
                 for (int y = 0; y < realcount; y++)
                 {
-                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(iChannel, 9, iFlat, iX + x, iY + y));
+                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(iChannel, 9, iFlat, iX * realcount + x, iY * realcount + y));
                     Rectangle destRect = new Rectangle(x * 256, y * 256, 256, 256);
                     Rectangle rootRect = new Rectangle(0, 0, 256, 256);
                     g.DrawImage(bitmap, destRect, rootRect, GraphicsUnit.Pixel);
@@ -362,7 +362,7 @@ namespace SliceInterface
             {
                 for (int y = 0; y < realcount; y++)
                 {
-                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(9, iFlat, iX + x, iY + y));
+                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(9, iFlat, iX * realcount + x, iY * realcount + y));
                     Rectangle destRect = new Rectangle(x * 256, y * 256, 256, 256);
                     Rectangle rootRect = new Rectangle(0, 0, 256, 256);
                     g.DrawImage(bitmap, destRect, rootRect, GraphicsUnit.Pixel);
@@ -438,15 +438,15 @@ namespace SliceInterface
                 //分离颜色空间
                 Cv2.Split(image, out bgr);
                 //计算单通道R*A+B
-                bgr[0] = (bgr[0] + iRgbB) * (iContrast / 100.0) + iLight;
-                bgr[1] = (bgr[1] + iRgbG) * (iContrast / 100.0) + iLight;
-                bgr[2] = (bgr[2] + iRgbR) * (iContrast / 100.0) + iLight;
+                bgr[0] = (bgr[0] + new Scalar(iRgbB)) * (iContrast / 100.0) + new Scalar(iLight);
+                bgr[1] = (bgr[1] + new Scalar(iRgbG)) * (iContrast / 100.0) + new Scalar(iLight);
+                bgr[2] = (bgr[2] + new Scalar(iRgbR)) * (iContrast / 100.0) + new Scalar(iLight);
                 //负片功能
                 if (bNegative)
                 {
-                    bgr[0] = 255 - bgr[0];
-                    bgr[1] = 255 - bgr[1];
-                    bgr[2] = 255 - bgr[2];
+                    bgr[0] = new Scalar(255) - bgr[0];
+                    bgr[1] = new Scalar(255) - bgr[1];
+                    bgr[2] = new Scalar(255) - bgr[2];
                 }
                 Cv2.Merge(bgr, image);
                 #endregion finish.
@@ -758,7 +758,7 @@ namespace SliceInterface
                 }
             }
             // This replaces the Mat created at the top.
-            colorTable = new Mat(1, 256, MatType.CV_8UC3, data);
+            colorTable = Mat.FromPixelData(1, 256, MatType.CV_8UC3, data);
             return colorTable;
         }
 
