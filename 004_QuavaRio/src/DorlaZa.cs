@@ -1299,6 +1299,86 @@ namespace QuavaRio
         }
 
         /// <summary>
+        /// Starts a new slide file of the given version. Data added with AddSliceData is written
+        /// first; EndSlice then writes the index blocks and the trailer that OpenSlice reads.
+        /// </summary>
+        public void CreateSlice(string strFileName, string strNewVersion)
+        {
+            CloseSlice();
+            dicSliceInfo.Clear();
+            dicFile.Clear();
+            dicViewInfo.Clear();
+            dicAdditionalInfo.Clear();
+            strVersion = strNewVersion;
+            fsSlice = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+        }
+
+        /// <summary>
+        /// Writes one data block and records where it lies: a tile key such as "0,1,2,3" goes into
+        /// the data index, any other name (Preview, Barcode) into the slice info.
+        /// </summary>
+        public void AddSliceData(string strSectionName, byte[] btData, bool bTile)
+        {
+            FileSectionInfo fileSectionInfo = new FileSectionInfo();
+            fileSectionInfo.strSectionName = strSectionName;
+            fileSectionInfo.dicSectionInfo = new Dictionary<string, string>();
+            fileSectionInfo.dicSectionInfo.Add("StartPosition", fsSlice.Position.ToString());
+            fileSectionInfo.dicSectionInfo.Add("DataLength", btData.Length.ToString());
+            fsSlice.Write(btData, 0, btData.Length);
+            if (bTile)
+            {
+                dicFile[strSectionName] = fileSectionInfo;
+            }
+            else
+            {
+                dicSliceInfo[strSectionName] = fileSectionInfo;
+            }
+        }
+
+        /// <summary>
+        /// Writes the slice info (with dicNewSliceInfo as its "SliceInfo" section), the data index,
+        /// an empty view block and an empty additional block with the trailer, then closes the file.
+        /// </summary>
+        public void EndSlice(Dictionary<string, string> dicNewSliceInfo)
+        {
+            FileSectionInfo fileSectionInfo = new FileSectionInfo();
+            fileSectionInfo.strSectionName = "SliceInfo";
+            fileSectionInfo.dicSectionInfo = dicNewSliceInfo;
+            dicSliceInfo["SliceInfo"] = fileSectionInfo;
+            BinaryWriter bw = new BinaryWriter(fsSlice, Encoding.Unicode);
+            lSliceInfoEndPosition = WriteSections(bw, dicSliceInfo.Values);
+            lEndPosition = WriteSections(bw, dicFile.Values);
+            lViewEndPosition = WriteSections(bw, new List<FileSectionInfo>());
+            lMarkStartPosition = fsSlice.Position;
+            WriteAdditionalInfo();
+            CloseSlice();
+        }
+
+        /// <summary>
+        /// Writes the sections, then their encrypted start and count, and returns the position of
+        /// that pair, which is the block's end position in the trailer.
+        /// </summary>
+        private long WriteSections(BinaryWriter bw, ICollection<FileSectionInfo> listSections)
+        {
+            long lStartPosition = fsSlice.Position;
+            foreach (FileSectionInfo fileSectionInfo in listSections)
+            {
+                SaveString(bw, fileSectionInfo.strSectionName);
+                bw.Write(fileSectionInfo.dicSectionInfo.Count);
+                foreach (string strInfoName in fileSectionInfo.dicSectionInfo.Keys)
+                {
+                    SaveString(bw, strInfoName);
+                    SaveString(bw, fileSectionInfo.dicSectionInfo[strInfoName]);
+                }
+            }
+            bw.Flush();
+            long lBlockEndPosition = fsSlice.Position;
+            SaveString(bw, EncryptString(lStartPosition.ToString()));
+            SaveString(bw, EncryptString(listSections.Count.ToString()));
+            return lBlockEndPosition;
+        }
+
+        /// <summary>
         /// Static, so all DorlaZa instances share this one lock. Each Seek and Read on fsSlice
         /// must run as one unit, because another thread moving the position in between would make
         /// the read return the wrong bytes.

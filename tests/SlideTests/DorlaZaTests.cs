@@ -163,6 +163,28 @@ namespace SlideTests
         }
 
         [Fact]
+        public void CreatedSlideOpensWithItsTilesAndTakesMarks()
+        {
+            string strPath = Path.Combine(strFolder, "region.zyp");
+            byte[] btTile = ZypWriter.Jpeg(Color.Blue, 256, 256);
+            DorlaZa dz = new DorlaZa();
+            dz.CreateSlice(strPath, "1.10");
+            dz.AddSliceData("0,1,1,0", btTile, true);
+            dz.AddSliceData("Preview", ZypWriter.Jpeg(Color.Red, 2, 1), false);
+            dz.EndSlice(new ZypWriter("1.10").dicSliceInfo["SliceInfo"]);
+
+            dz.OpenSlice(strPath);
+            Assert.Equal(btTile, dz.GetTileMS(1, 0, 1, 0).ToArray());
+            Assert.Equal(new Rectangle(2, 1, 4, 3), dz.GetThumbnailROI());
+            Assert.Equal(2, dz.GetBitmapThumbnail().Width);
+            dz.SaveMarkInfo("m", "Polygon", "", "{}");
+            dz.CloseSlice();
+            dz.OpenSlice(strPath);
+            Assert.Equal("m", Assert.Single(dz.GetMark()).strName);
+            dz.CloseSlice();
+        }
+
+        [Fact]
         public void CorruptFilesRaiseInvalidDataException()
         {
             ZypWriter zw = new ZypWriter("1.10");

@@ -7,9 +7,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
 
-using ZYSlideInterface;
+using SliceInterface;
 using EvriZo.Common;
-using CommonClass.CommonClass;
+using CommonClassLibrary;
 
 
 namespace EvriZo

@@ -215,8 +215,8 @@ namespace EvriZo
                 strCurrentMessage = strMessage;
 
 				// "zyp" is a target format offered only in viewer mode. The local tab removes it
-				// by index 1, so it must stay the second item.
-				if (cbNewType.Items.Count == 0)
+				// by index 3, so it must stay after the three other formats.
+				if (cbNewType.Items.Count == 3)
 				{
 					cbNewType.Items.Add("zyp");
 				}
@@ -286,10 +286,10 @@ namespace EvriZo
 				slSlideList.CreateSlideListFromFolder(strCurrentFolder, rdDirectory);
 			}
 
-			// Drops the viewer-only "zyp" entry. This assumes it is the only item after the first.
-			if (cbNewType.Items.Count == 2)
+			// Drops the viewer-only "zyp" entry. This assumes it is the only item after the three formats.
+			if (cbNewType.Items.Count == 4)
 			{
-				cbNewType.Items.RemoveAt(1);
+				cbNewType.Items.RemoveAt(3);
 			}
 		}
 
@@ -298,8 +298,8 @@ namespace EvriZo
 			lLocal.SetValue(FrameworkElement.StyleProperty, rdDirectory["SwitchBtn"]);
 			lViewer.SetValue(FrameworkElement.StyleProperty, rdDirectory["SwitchBtnActive"]);
 
-			// Adds "zyp" back only once, when just the base item is present.
-			if (cbNewType.Items.Count == 1)
+			// Adds "zyp" back only once, when just the base items are present.
+			if (cbNewType.Items.Count == 3)
 			{
 				cbNewType.Items.Add("zyp");
 			}
@@ -591,6 +591,7 @@ namespace EvriZo
 			cbSlideListAll.Content = GlobalVariable.listCurrentLanguage[56];
 			labelSlideName.Content = GlobalVariable.listCurrentLanguage[132];
       labelExportZoom.Content = GlobalVariable.listCurrentLanguage[133];
+			labelPictureDpi.Content = GlobalVariable.listCurrentLanguage[163];
 			labelMarkBorder.Content = GlobalVariable.listCurrentLanguage[159];
 			lSlideType.Content = GlobalVariable.listCurrentLanguage[134];
 

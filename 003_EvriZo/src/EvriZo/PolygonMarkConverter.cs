@@ -115,14 +115,14 @@ namespace EvriZo
                 // Rotates the points with the same quarter-turn as the tiles. For 90 degrees, (x,
                 // y) becomes (height - y, x).
                 int iTmp = iDefaultAngle / 90 % 4;
+                // The turned points replace those of an earlier call, as the other cases do.
+                listNewPoint = new List<Point>();
                 switch (iTmp)
                 {
                     case 0:
                         listNewPoint = listnewPoint;
                         break;
                     case 1:
-                        // These cases append to listNewPoint and do not replace it, so each call
-                        // adds to the points already stored on this instance.
                         foreach (Point pt in listnewPoint)
                         {
                             Point pNew = new Point(dHeight - pt.Y, pt.X);
@@ -203,7 +203,7 @@ namespace EvriZo
                     int iNewRight = 0;
                     int iNewBottom = 0;
                     // The native format is cut at level 1, so the bounds are computed again for
-                    // full resolution. This second call also appends more points to listNewPoint.
+                    // full resolution.
                     GetBounding( 1, ref iNewleft, ref iNewTop, ref iNewRight, ref iNewBottom);
 
                     // The slide is closed before the native export starts.
