@@ -1371,6 +1371,8 @@ namespace QuavaRio
                     SaveString(bw, fileSectionInfo.dicSectionInfo[strInfoName]);
                 }
             }
+            // Flush before reading Position, so the recorded end position includes every entry
+            // byte written above.
             bw.Flush();
             long lBlockEndPosition = fsSlice.Position;
             SaveString(bw, EncryptString(lStartPosition.ToString()));
@@ -1400,30 +1402,8 @@ namespace QuavaRio
             {
                 fsSlice.Seek(lMarkStartPosition, SeekOrigin.Begin);
                 BinaryWriter bw = new BinaryWriter(fsSlice, Encoding.Unicode);
-                foreach (string strKey in dicAdditionalInfo.Keys)
-                {
-                    FileSectionInfo fileSectionInfo1 = dicAdditionalInfo[strKey];
-                    SaveString(bw, fileSectionInfo1.strSectionName);
-                    bw.Write(fileSectionInfo1.dicSectionInfo.Count);
-                    foreach (string strInfoName in fileSectionInfo1.dicSectionInfo.Keys)
-                    {
-                        SaveString(bw, strInfoName);
-                        SaveString(bw, fileSectionInfo1.dicSectionInfo[strInfoName]);
-                    }
-                }
-
-                // Flush before reading Position, so the recorded end position includes every entry
-                // byte written above.
-                bw.Flush();
-
                 //1、写入附加信息结束位置、序号
-                lAdditionalEndPosition = fsSlice.Position;
-                string strEncryptAdditionalInfoStartPosition = EncryptString(lMarkStartPosition.ToString());
-                long lAdditionalInfoCount = dicAdditionalInfo.Count;
-                string strEncryptAdditionalInfoCount = EncryptString(lAdditionalInfoCount.ToString());
-                SaveString(bw, strEncryptAdditionalInfoStartPosition);
-                SaveString(bw, strEncryptAdditionalInfoCount);
-
+                lAdditionalEndPosition = WriteSections(bw, dicAdditionalInfo.Values);
 
                 //2、写入切片信息位置的结束位置	
                 //3、写入数据索引的结束位置

@@ -129,6 +129,30 @@ namespace EvriZo
         /// </summary>
         public virtual void Start(Grid gItemBox)
         {
+            ExportSlide(gItemBox, ".tif");
+        }
+
+        /// <summary>
+        /// 整张玻片导出 svs
+        /// </summary>
+        public virtual void StartSVS(Grid gItemBox)
+        {
+            ExportSlide(gItemBox, ".svs");
+        }
+
+        /// <summary>
+        /// 整张玻片导出 dicom
+        /// </summary>
+        public virtual void DicomStart(Grid gItemBox)
+        {
+            ExportSlide(gItemBox, ".dcm");
+        }
+
+        /// <summary>
+        /// Exports every tile of the ROI at the chosen zoom, or its level-1 tiles as a new zyp.
+        /// </summary>
+        private void ExportSlide(Grid gItemBox, string strExtension)
+        {
             Label lState = gItemBox.FindName("lState") as Label;
             ProgressBar pbProgress = gItemBox.FindName("pbProgress") as ProgressBar;
             if (!OpenSlideForExport(lState, pbProgress))
@@ -143,41 +167,21 @@ namespace EvriZo
                 zsSlide.CloseSlide();
                 ExportZYPTask(0, iZYPWidth, 0, iZYPHeight, lState, pbProgress);
             }
+            else if (strExtension == ".dcm")
+            {
+                ExportDicomTask(iLevel, iWidth, iHeight, lState, pbProgress);
+            }
             else
             {
-                ExportTiledTask(".tif", iLevel, iWidth, iHeight, lState, pbProgress);
+                ExportTiledTask(strExtension, iLevel, iWidth, iHeight, lState, pbProgress);
             }
         }
 
         /// <summary>
-        /// 整张玻片导出 svs
+        /// One DICOM file of all the tiles, added row by row, saved inside the export path.
         /// </summary>
-        public virtual void StartSVS(Grid gItemBox)
+        private void ExportDicomTask(int iLevel, int iWidth, int iHeight, Label lState, ProgressBar pbProgress)
         {
-            Label lState = gItemBox.FindName("lState") as Label;
-            ProgressBar pbProgress = gItemBox.FindName("pbProgress") as ProgressBar;
-            if (!OpenSlideForExport(lState, pbProgress))
-            {
-                return;
-            }
-            int iLevel = GetLevel(strExportZoom);
-            GetSlideTileRange(iLevel, out int iWidth, out int iHeight);
-            ExportTiledTask(".svs", iLevel, iWidth, iHeight, lState, pbProgress);
-        }
-
-        /// <summary>
-        /// 整张玻片导出 dicom
-        /// </summary>
-        public virtual void DicomStart(Grid gItemBox)
-        {
-            Label lState = gItemBox.FindName("lState") as Label;
-            ProgressBar pbProgress = gItemBox.FindName("pbProgress") as ProgressBar;
-            if (!OpenSlideForExport(lState, pbProgress))
-            {
-                return;
-            }
-            int iLevel = GetLevel(strExportZoom);
-            GetSlideTileRange(iLevel, out int iWidth, out int iHeight);
             int iTotalCount = iWidth * iHeight;
             int iDelta = (int)Math.Ceiling(iTotalCount / 100d * 4d);
             iNumber = 0;
