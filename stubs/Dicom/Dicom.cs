@@ -114,7 +114,7 @@ namespace Dicom
 
     internal class DicomElement : DicomItem
     {
-        private readonly byte[] btValue;
+        internal readonly byte[] btValue;
 
         public DicomElement(DicomTag tag, byte[] btValue) : base(tag)
         {
@@ -237,8 +237,7 @@ namespace Dicom
         {
             if (!dsTo.Contains(tagTo) && Contains(tagFrom))
             {
-                byte[] btAll = new DicomDataset().Add(dicItems[tagFrom.Key]).ToBytes();
-                dsTo.Add(new DicomElement(tagTo, btAll.Skip(8).ToArray()));
+                dsTo.Add(new DicomElement(tagTo, ((DicomElement)dicItems[tagFrom.Key]).btValue));
             }
         }
 

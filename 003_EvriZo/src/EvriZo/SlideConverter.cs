@@ -159,15 +159,16 @@ namespace EvriZo
             {
                 return;
             }
-            int iLevel = GetLevel(strExportZoom);
-            GetSlideTileRange(iLevel, out int iWidth, out int iHeight);
             if (strExportFormat == "zyp")
             {
                 GetSlideTileRange(1, out int iZYPWidth, out int iZYPHeight);
                 zsSlide.CloseSlide();
                 ExportZYPTask(0, iZYPWidth, 0, iZYPHeight, lState, pbProgress);
+                return;
             }
-            else if (strExtension == ".dcm")
+            int iLevel = GetLevel(strExportZoom);
+            GetSlideTileRange(iLevel, out int iWidth, out int iHeight);
+            if (strExtension == ".dcm")
             {
                 ExportDicomTask(iLevel, iWidth, iHeight, lState, pbProgress);
             }
