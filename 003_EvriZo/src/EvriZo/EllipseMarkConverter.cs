@@ -188,7 +188,7 @@ namespace EvriZo
             if (strExportFormat == "dicom")
             {
                 // DICOM tiles are written unrotated, so the points keep their unrotated positions
-                // as well. GetEllipseMatDicom is also always given angle 0.
+                // as well, and the ellipse keeps its angle on the unturned slide.
                 loPointsAngle = loPoints;
             }
 
@@ -790,7 +790,7 @@ namespace EvriZo
                                 BitmapConverter.ToMat(bmpImage, matImageToMat);
 
                                 //打椭圆马赛克
-                                Mat result = GetEllipseMatDicom(0, dEllipseLongAxis, dEllipseMinorAxis, pCenterPoint, (iY - iLeft) * 256, (iX - iTop) * 256, matImageToMat);
+                                Mat result = GetEllipseMatDicom(iRelativeAngle - iDefaultAngle, dEllipseLongAxis, dEllipseMinorAxis, pCenterPoint, (iY - iLeft) * 256, (iX - iTop) * 256, matImageToMat);
 
                                 MemoryByteBuffer buffer = new MemoryByteBuffer(result.ToBytes(".jpeg"));
 

@@ -22,7 +22,7 @@ namespace EvriZo
 {
     /// <summary>
     /// Exports a user-marked region of the open slide at one zoom level. GetBounding must run
-    /// before any tile is saved, because it fills the four pixel corners that the blanking and
+    /// before any tile is saved, because it fills the pixel corners that the blanking and
     /// border trimming read.
     /// </summary>
     class RectangleMarkConverter : SlideConverter
@@ -35,6 +35,12 @@ namespace EvriZo
         Point pPixelRightTop;
         Point pPixelLeftBottom;
         Point pPixelRightBottom;
+        /// <summary>
+        /// The box around the mark, in pixels of the cropped tile grid, unturned like the tile
+        /// indices that border type 2 trims. GetBounding sets them.
+        /// </summary>
+        Point pBoxLeftTop;
+        Point pBoxRightBottom;
         /// <summary>
         /// 获取
         /// </summary>
@@ -163,12 +169,13 @@ namespace EvriZo
                 }
             }
 
-            // Only the last four entries, the exact corners, are stored. The box corners at
-            // indices 0 to 3 are transformed but then left unused.
+            // The exact corners are stored turned; the box corners are kept unturned.
             pPixelLeftTop = pDataList[4];
             pPixelRightTop = pDataList[5];
             pPixelLeftBottom = pDataList[6];
             pPixelRightBottom = pDataList[7];
+            pBoxLeftTop = pDataTempList[0];
+            pBoxRightBottom = pDataTempList[3];
         }
         /// <summary>
         /// 小图导出
@@ -207,41 +214,30 @@ namespace EvriZo
             int iLeft = 0, iRight = 0, iTop = 0, iBottom = 0;
             GetBounding(iInterfaceLevel, iDefaultAngle, ref iLeft, ref iTop, ref iRight, ref iBottom);
             // Border type 2 drops edge tile rows and columns that the mark only partly covers. The
-            // map size is in output orientation, because the corners it is compared with are
-            // already rotated.
+            // box and the map size are unturned, like the tile indices they trim.
             if (iMarkBorderType == 2)
             {
-                int iMapWidth = 0;
-                int iMapHeight = 0;
-                if (iDefaultAngle / 90 == 0 || iDefaultAngle / 90 == 2)
-                {
-                    iMapWidth = (iRight - iLeft) * 256;
-                    iMapHeight = (iBottom - iTop) * 256;
-                }
-                else
-                {
-                    iMapWidth = (iBottom - iTop) * 256;
-                    iMapHeight = (iRight - iLeft) * 256;
-                }
+                int iMapWidth = (iRight - iLeft) * 256;
+                int iMapHeight = (iBottom - iTop) * 256;
 
                 // A start above 0 means the mark begins inside the first tile, so that tile is
                 // dropped. The "> 2" guard means the grid never shrinks below two tiles on that
                 // axis.
-                if (pPixelLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
+                if (pBoxLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
                 {
                     iLeft = iLeft + 1;
                 }
-                if (pPixelLeftTop.Y > 0 && (iBottom - iTop) > 2)
+                if (pBoxLeftTop.Y > 0 && (iBottom - iTop) > 2)
                 {
                     iTop = iTop + 1;
                 }
 
                 // This is the same test for the far edge: the mark ends before the last tile does.
-                if (pPixelRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
+                if (pBoxRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
                 {
                     iRight = iRight - 1;
                 }
-                if (pPixelRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
+                if (pBoxRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
                 {
                     iBottom = iBottom - 1;
                 }
@@ -440,33 +436,23 @@ namespace EvriZo
             GetBounding(iInterfaceLevel, iDefaultAngle, ref iLeft, ref iTop, ref iRight, ref iBottom);
             if (iMarkBorderType == 2)
             {
-                int iMapWidth = 0;
-                int iMapHeight = 0;
-                if (iDefaultAngle / 90 == 0 || iDefaultAngle / 90 == 2)
-                {
-                    iMapWidth = (iRight - iLeft) * 256;
-                    iMapHeight = (iBottom - iTop) * 256;
-                }
-                else
-                {
-                    iMapWidth = (iBottom - iTop) * 256;
-                    iMapHeight = (iRight - iLeft) * 256;
-                }
+                int iMapWidth = (iRight - iLeft) * 256;
+                int iMapHeight = (iBottom - iTop) * 256;
 
-                if (pPixelLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
+                if (pBoxLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
                 {
                     iLeft = iLeft + 1;
                 }
-                if (pPixelLeftTop.Y > 0 && (iBottom - iTop) > 2)
+                if (pBoxLeftTop.Y > 0 && (iBottom - iTop) > 2)
                 {
                     iTop = iTop + 1;
                 }
 
-                if (pPixelRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
+                if (pBoxRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
                 {
                     iRight = iRight - 1;
                 }
-                if (pPixelRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
+                if (pBoxRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
                 {
                     iBottom = iBottom - 1;
                 }
@@ -636,33 +622,23 @@ namespace EvriZo
             GetBounding(iInterfaceLevel, iDefaultAngle, ref iLeft, ref iTop, ref iRight, ref iBottom);
             if (iMarkBorderType == 2)
             {
-                int iMapWidth = 0;
-                int iMapHeight = 0;
-                if (iDefaultAngle / 90 == 0 || iDefaultAngle / 90 == 2)
-                {
-                    iMapWidth = (iRight - iLeft) * 256;
-                    iMapHeight = (iBottom - iTop) * 256;
-                }
-                else
-                {
-                    iMapWidth = (iBottom - iTop) * 256;
-                    iMapHeight = (iRight - iLeft) * 256;
-                }
+                int iMapWidth = (iRight - iLeft) * 256;
+                int iMapHeight = (iBottom - iTop) * 256;
 
-                if (pPixelLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
+                if (pBoxLeftTop.X > 0 && (iRight - iLeft) > 2)//不能减成负数,结果不够2张图片
                 {
                     iLeft = iLeft + 1;
                 }
-                if (pPixelLeftTop.Y > 0 && (iBottom - iTop) > 2)
+                if (pBoxLeftTop.Y > 0 && (iBottom - iTop) > 2)
                 {
                     iTop = iTop + 1;
                 }
 
-                if (pPixelRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
+                if (pBoxRightBottom.X < iMapWidth && (iRight - iLeft) > 2)
                 {
                     iRight = iRight - 1;
                 }
-                if (pPixelRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
+                if (pBoxRightBottom.Y < iMapHeight && (iBottom - iTop) > 2)
                 {
                     iBottom = iBottom - 1;
                 }

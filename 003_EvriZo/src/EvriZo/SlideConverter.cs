@@ -529,6 +529,7 @@ namespace EvriZo
                 }
 
                 Dictionary<string, string> dicNewSliceInfo = new Dictionary<string, string>(dzSource.GetSlideInfo()["SliceInfo"].dicSectionInfo);
+                dicNewSliceInfo["SliceVersion"] = "1.10";
                 dicNewSliceInfo["ROILeft"] = "0";
                 dicNewSliceInfo["ROITop"] = "0";
                 dicNewSliceInfo["ROIRight"] = iWidth.ToString();

@@ -50,8 +50,7 @@ namespace EvriZo
 
         /// <summary>
         /// The selected count comes from listCheckedSlide and the total from the panel's children,
-        /// so both must be changed together. ClearSlideList does not call this, and callers refresh
-        /// the counts afterwards.
+        /// so both must be changed together.
         /// </summary>
         private void UpdateCount()
         {
@@ -63,6 +62,7 @@ namespace EvriZo
         {
             sSlideListBox.Children.Clear();
             listCheckedSlide.Clear();
+            UpdateCount();
         }
 
         public bool CreateSlideListFromFolder(string strFolderPath, ResourceDictionary rdDirectory)
