@@ -155,7 +155,8 @@ namespace CommonClassLibrary
         protected override void PixelInfoToRatioInfo(MultiScaleImage mMainMultiScaleImage)
         {
             // The centre is stored as a slide ratio rather than in pixels, so the mark can be
-            // placed again at other zoom levels.
+            // placed again at other zoom levels. It is the centre of the box being saved.
+            pPixelCenter = new Point(fMarkBoxPixelLeft + fMarkBoxPixelWidth / 2, fMarkBoxPixelTop + fMarkBoxPixelHeight / 2);
             pRatioCenter = mMainMultiScaleImage.BoxPixelToSlideRatio(pPixelCenter, 1);
             base.PixelInfoToRatioInfo(mMainMultiScaleImage);
         }
@@ -166,9 +167,9 @@ namespace CommonClassLibrary
             // example, 200 px at 0.5 μm per pixel gives 100 μm.
             fRealWidth = (float)Math.Round(fMarkBoxPixelWidth * fWidthPerPixel, 2);
             fRealHeight = (float)Math.Round(fMarkBoxPixelHeight * fWidthPerPixel, 2);
-            // The area is the rounded width times the rounded height, with no π/4 factor. For
-            // example, 100 μm by 40 μm gives "4000.00", and "0.00" when either side is zero.
-            strRealArea = Math.Round(fRealWidth * fRealHeight, 2).ToString("0.00");
+            // The area is π/4 times the rounded width times the rounded height. For example,
+            // 100 μm by 40 μm gives "3141.59", and "0.00" when either side is zero.
+            strRealArea = Math.Round(Math.PI / 4 * fRealWidth * fRealHeight, 2).ToString("0.00");
         }
 
         public override StackPanel IntoEditState(FrameworkElement mainWindow, int iCurrentSlideAngle)

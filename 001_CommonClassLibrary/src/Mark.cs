@@ -1005,6 +1005,8 @@ namespace CommonClassLibrary
             fMarkBoxNewPixelTop = fMarkBoxPixelTop;
             fMarkBoxNewPixelWidth = fMarkBoxPixelWidth;
             fMarkBoxNewPixelHeight = fMarkBoxPixelHeight;
+            fMarkBoxNewPixelRight = fMarkBoxPixelLeft + fMarkBoxPixelWidth;
+            fMarkBoxNewPixelBottom = fMarkBoxPixelTop + fMarkBoxPixelHeight;
 
             StackPanel sEditBtn = AddEditBtn(iCurrentSlideAngle);
             AddEditTool(mainWindow);

@@ -337,12 +337,10 @@ namespace CommonClassLibrary
                 float fWidth = (float)fRealWidth / fWidthPerPixel;
                 float fHeight = (float)fRealHeight / fWidthPerPixel;
 
-                // 转换为切面中尺寸
-                fWidth *= (float)pSlideScaleTransform.X;
-                fHeight *= (float)pSlideScaleTransform.Y;
+                // The flip decides where the mark is drawn, not its size.
                 fMarkBoxNewPixelWidth = fWidth;
                 fMarkBoxNewPixelHeight = fHeight;
-                // Negative results, such as from a negative flip scale, are clamped to zero.
+                // Negative results are clamped to zero.
                 fMarkBoxNewPixelWidth = (fMarkBoxNewPixelWidth < 0 ? 0 : fMarkBoxNewPixelWidth);
                 fMarkBoxNewPixelHeight = (fMarkBoxNewPixelHeight < 0 ? 0 : fMarkBoxNewPixelHeight);
                 fMarkBoxNewPixelRight = (fMarkBoxNewPixelLeft + fMarkBoxNewPixelWidth);
