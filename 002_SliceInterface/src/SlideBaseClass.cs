@@ -138,12 +138,12 @@ namespace SliceInterface
                 }
             }
 
-            // Width and height are the difference of the extreme indices, with no plus one, so a
-            // box spanning columns 3 to 7 reports a width of 4, not 5.
+            // Width and height count the extreme indices themselves, so a box spanning columns 3
+            // to 7 reports a width of 5.
             iROITopleftX = iX0;
             iROITopleftY = iY0;
-            iROIWidth = iX1 - iX0;
-            iROIHeight = iY1 - iY0;
+            iROIWidth = iX1 - iX0 + 1;
+            iROIHeight = iY1 - iY0 + 1;
         }
     }
 }

@@ -283,9 +283,7 @@ namespace SliceInterface
                 }
             }
             
-            // Neutral settings are 0 offsets, 0 contrast and gamma 1. Note that contrast 0 is not
-            // neutral inside ChangeImage: it multiplies by iContrast/100, so any other change with
-            // contrast 0 multiplies every channel by zero.
+            // Neutral settings are 0 offsets, 0 contrast and gamma 1.
             if ((iRed != 0 || iGreen != 0 || iBlue != 0 || iLight != 0 || iContrast != 0||fGamma!=1) || bGrayscale || bNegative)
             {
                 msTile = ChangeImage(msTile,iLight,iContrast,fGamma,iRed,iGreen,iBlue,bGrayscale,bNegative);
@@ -437,10 +435,10 @@ namespace SliceInterface
                 Mat[] bgr;
                 //分离颜色空间
                 Cv2.Split(image, out bgr);
-                //计算单通道R*A+B
-                bgr[0] = (bgr[0] + new Scalar(iRgbB)) * (iContrast / 100.0) + new Scalar(iLight);
-                bgr[1] = (bgr[1] + new Scalar(iRgbG)) * (iContrast / 100.0) + new Scalar(iLight);
-                bgr[2] = (bgr[2] + new Scalar(iRgbR)) * (iContrast / 100.0) + new Scalar(iLight);
+                //计算单通道R*A+B: contrast -200~200 gives a gain of 0~2, contrast 0 a gain of 1
+                bgr[0] = (bgr[0] + new Scalar(iRgbB)) * (1 + iContrast / 200.0) + new Scalar(iLight);
+                bgr[1] = (bgr[1] + new Scalar(iRgbG)) * (1 + iContrast / 200.0) + new Scalar(iLight);
+                bgr[2] = (bgr[2] + new Scalar(iRgbR)) * (1 + iContrast / 200.0) + new Scalar(iLight);
                 //负片功能
                 if (bNegative)
                 {
@@ -528,8 +526,11 @@ namespace SliceInterface
             iBigROIY = (int)(iBigROIY / Math.Pow(2, iLevel - 1));
             iX = iBigROIX + iX;
             iY = iBigROIY + iY;
-            // The layerless overload ignores every adjustment argument.
             MemoryStream msTile = ZYSlide.GetTileMS(iLevel, iX, iY);
+            if ((iRed != 0 || iGreen != 0 || iBlue != 0 || iLight != 0 || iContrast != 0 || fGamma != 1) || bGrayscale || bNegative)
+            {
+                msTile = ChangeImage(msTile, iLight, iContrast, fGamma, iRed, iGreen, iBlue, bGrayscale, bNegative);
+            }
 
             BitmapImage bi = new BitmapImage();
             bi.BeginInit();

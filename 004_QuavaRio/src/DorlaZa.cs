@@ -1111,8 +1111,9 @@ namespace QuavaRio
 
             int i = (int)(iStartX1 / 256);
             int j = (int)(iStartY1 / 256);
-            int iWith = (int)Math.Ceiling(iWidth * fScale1 / fScale / 256.0);
-            int iHeight1 = (int)Math.Ceiling(iHeight * fScale1 / fScale / 256.0);
+            // The tiles to stitch reach from the start inside the first tile to the region's end.
+            int iWith = (int)Math.Ceiling((iStartX1 - i * 256 + iWidth * fScale1 / fScale) / 256.0);
+            int iHeight1 = (int)Math.Ceiling((iStartY1 - j * 256 + iHeight * fScale1 / fScale) / 256.0);
 
             // This is the offset of the requested start inside the first tile, used to crop the
             // stitched block.

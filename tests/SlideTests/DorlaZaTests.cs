@@ -124,6 +124,7 @@ namespace SlideTests
             ZypWriter zw = new ZypWriter("1.10");
             zw.dicTiles["0,6,0,0"] = ZypWriter.Jpeg(Color.Green, 256, 256);
             zw.dicTiles["0,1,2,1"] = ZypWriter.Jpeg(Color.Blue, 256, 256);
+            zw.dicTiles["0,1,3,1"] = ZypWriter.Jpeg(Color.Red, 256, 256);
             DorlaZa dz = new DorlaZa();
             dz.OpenSlice(Write(zw));
 
@@ -134,6 +135,11 @@ namespace SlideTests
             Image imgScaled = dz.GetScaleImage(20, 0, 0, 100, 50);
             Assert.Equal(new Size(100, 50), imgScaled.Size);
             AssertNear(Color.Blue, CenterColor(imgScaled));
+
+            // Starting 100 px into its first tile, a 256 px region reaches into the next tile.
+            Bitmap bmpCrossing = (Bitmap)dz.GetScaleImage(20, 100, 0, 256, 50);
+            AssertNear(Color.Blue, bmpCrossing.GetPixel(50, 25));
+            AssertNear(Color.Red, bmpCrossing.GetPixel(200, 25));
             dz.CloseSlice();
         }
 
