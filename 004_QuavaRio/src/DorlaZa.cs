@@ -1111,14 +1111,13 @@ namespace QuavaRio
 
             int i = (int)(iStartX1 / 256);
             int j = (int)(iStartY1 / 256);
-            // The tiles to stitch reach from the start inside the first tile to the region's end.
-            int iWith = (int)Math.Ceiling((iStartX1 - i * 256 + iWidth * fScale1 / fScale) / 256.0);
-            int iHeight1 = (int)Math.Ceiling((iStartY1 - j * 256 + iHeight * fScale1 / fScale) / 256.0);
-
             // This is the offset of the requested start inside the first tile, used to crop the
             // stitched block.
             int iTemp1 = (int)(iStartX1 - i * 256);
             int iTemp2 = (int)(iStartY1 - j * 256);
+            // The tiles to stitch reach from that offset to the region's end.
+            int iWith = (int)Math.Ceiling((iTemp1 + iWidth * fScale1 / fScale) / 256.0);
+            int iHeight1 = (int)Math.Ceiling((iTemp2 + iHeight * fScale1 / fScale) / 256.0);
             int iTemp3 = (int)(iWidth * fScale1 / fScale);
             int iTemp4 = (int)(iHeight * fScale1 / fScale);
 
