@@ -79,6 +79,7 @@ namespace SliceInterface
             System.Drawing.Image image = System.Drawing.Image.FromStream(msMainSlideThumbnail);
             Rectangle RectangleCloneArea = new Rectangle(iROITopLeftX, iROITopLeftY, iROIWidth, iROIHeight);
             Bitmap CloneBitmap = ((Bitmap)image).Clone(RectangleCloneArea, PixelFormat.Undefined);
+            image.Dispose();
             return CloneBitmap;
         }
 
@@ -174,9 +175,10 @@ namespace SliceInterface
         public void GetFluorescentTableList()
         {
             List<CommonInfo> commonList= GetCommonInfoList();
-            // Only listFluorescentInfo is cleared. listAllFluorescentInfo keeps growing if this
-            // runs again, for example on reopen after a rename.
+            // Both lists are cleared, so a reopen, for example after a rename, keeps no stale
+            // channels.
             listFluorescentInfo.Clear();
+            listAllFluorescentInfo.Clear();
             List<FluorescenceInfo> listFluorescenceInfo = ZYSlide.FluorescenceList;
             for (int i = 0; i < listFluorescenceInfo.Count; i++)
             {
@@ -340,6 +342,7 @@ namespace SliceInterface
             MemoryStream msTemp = new MemoryStream();
             bitmap2.Save(msTemp, System.Drawing.Imaging.ImageFormat.Png);
             bitmap2.Dispose();
+            msTemp.Position = 0;
             return msTemp;
         }
 
@@ -378,17 +381,21 @@ namespace SliceInterface
             MemoryStream msTemp = new MemoryStream();
             bitmap2.Save(msTemp, System.Drawing.Imaging.ImageFormat.Png);
             bitmap2.Dispose();
+            msTemp.Position = 0;
             return msTemp;
         }
 
         private MemoryStream MergeImg(List<Mat> listMS)
         {
             // With a single channel, matSum is the input itself; Clone keeps the encoded output
-            // independent of it.
+            // independent of it. A channel that gave an empty Mat is left out of the sum.
             Mat matSum = listMS[0];
             for (int i = 1; i < listMS.Count; i++)
             {
-                matSum = matSum + listMS[i];
+                if (!listMS[i].Empty())
+                {
+                    matSum = matSum.Empty() ? listMS[i] : matSum + listMS[i];
+                }
             }
             MemoryStream msTemp = matSum.Clone().ToMemoryStream();
             return msTemp;
@@ -568,6 +575,8 @@ namespace SliceInterface
                 Rectangle destRect = new Rectangle(0, 0, iROIWidth, iROIHeight);   // 选择区在图层上的位置（默认图片左上角是（0，0）
                 Graphics g = Graphics.FromImage(sulpattern);
                 g.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
+                g.Dispose();
+                image.Dispose();
                 outImg = sulpattern;
             }
             return outImg;

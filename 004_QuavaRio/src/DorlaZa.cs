@@ -58,9 +58,9 @@ namespace QuavaRio
         private long lMarkStartPosition = 0;
 
         /// <summary>
-        /// This opens its own stream, assigns it to the shared fsSlice field and closes it on
-        /// success. Any slice opened with OpenSlice must be opened again before further reads. Any
-        /// exception yields null, and on that path the stream is left open.
+        /// This closes any earlier stream, opens its own into the shared fsSlice field and closes it
+        /// on every path. Any slice opened with OpenSlice must be opened again before further reads.
+        /// Any exception yields null.
         /// </summary>
         public MemoryStream GetThumbnail(string strFileName)
         {
@@ -68,6 +68,10 @@ namespace QuavaRio
             try
             {
                 dicSliceInfo.Clear();
+                if (fsSlice != null)
+                {
+                    fsSlice.Close();
+                }
                 fsSlice = new FileStream(strFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 
                 #region 结尾
@@ -129,13 +133,20 @@ namespace QuavaRio
             {
                 retMS = null;
             }
+            finally
+            {
+                if (fsSlice != null)
+                {
+                    fsSlice.Close();
+                }
+            }
 
             return retMS;
         }
 
         /// <summary>
-        /// Same flow as GetThumbnail(string), but reads the "Barcode" section. It also replaces and
-        /// closes fsSlice, and returns null on any exception.
+        /// Same flow as GetThumbnail(string), but reads the "Barcode" section. It also closes the
+        /// earlier fsSlice and its own on every path, and returns null on any exception.
         /// </summary>
         public MemoryStream GetBarcode(string strFileName)
         {
@@ -143,6 +154,10 @@ namespace QuavaRio
             try
             {
                 dicSliceInfo.Clear();
+                if (fsSlice != null)
+                {
+                    fsSlice.Close();
+                }
                 fsSlice = new FileStream(strFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 
                 #region 结尾
@@ -201,6 +216,13 @@ namespace QuavaRio
             catch (Exception ex)
             {
                 retMS = null;
+            }
+            finally
+            {
+                if (fsSlice != null)
+                {
+                    fsSlice.Close();
+                }
             }
 
             return retMS;
@@ -489,6 +511,7 @@ namespace QuavaRio
             Bitmap bmpThumbnail = GetBitmapThumbnail();
             int iCol = bmpThumbnail.Width * 512;
             int iRow = bmpThumbnail.Height * 512;
+            bmpThumbnail.Dispose();
             int iTempCol = (int)(iCol / System.Math.Pow(2.0, iLevel));
             int iTempRow = (int)(iRow / System.Math.Pow(2.0, iLevel));
             int iWithX = (int)System.Math.Ceiling(iTempCol / 256.0);
@@ -502,7 +525,8 @@ namespace QuavaRio
             {
                 for (int j = 0; j < iHeightY; j++)
                 {
-                    Bitmap bmpThumbnailPiece = new Bitmap(GetTileImage(iLevel, i, j));
+                    Image imgTile = GetTileImage(iLevel, i, j);
+                    Bitmap bmpThumbnailPiece = new Bitmap(imgTile);
                     //截取矩形区域
                     Rectangle fromR = new Rectangle(i * 256, j * 256, 256, 256);
                     Rectangle destR = new Rectangle(0, 0, 256, 256);
@@ -511,6 +535,7 @@ namespace QuavaRio
                     g.DrawImage(bmpThumbnailPiece, fromR, destR, GraphicsUnit.Pixel);
 
                     bmpThumbnailPiece.Dispose();
+                    imgTile.Dispose();
                 }
             }
             g.Dispose();
@@ -640,8 +665,11 @@ namespace QuavaRio
                 // A tile missing from the index is served as a white 256x256 JPEG. Callers
                 // therefore always receive an image stream.
                 Bitmap bmpWhiteBk = new Bitmap(256, 256);
-                Graphics.FromImage(bmpWhiteBk).FillRectangle(Brushes.White, new Rectangle(0, 0, 256, 256));
+                Graphics g = Graphics.FromImage(bmpWhiteBk);
+                g.FillRectangle(Brushes.White, new Rectangle(0, 0, 256, 256));
                 bmpWhiteBk.Save(retMS, ImageFormat.Jpeg);
+                g.Dispose();
+                bmpWhiteBk.Dispose();
             }
             // Either branch can leave the position at the end of the stream. Resetting it lets
             // callers decode from the start.
@@ -1129,11 +1157,14 @@ namespace QuavaRio
             {
                 for (int n = 0; n < iHeight1; n++)
                 {
-                    Bitmap bmpThumbnailPiece = new Bitmap(GetTileImage(iLevel, i + m, j + n));
+                    Image imgTile = GetTileImage(iLevel, i + m, j + n);
+                    Bitmap bmpThumbnailPiece = new Bitmap(imgTile);
                     //截取矩形区域
                     Rectangle fromR = new Rectangle(m * 256, n * 256, 256, 256);
                     Rectangle destR = new Rectangle(0, 0, 256, 256);
                     g.DrawImage(bmpThumbnailPiece, fromR, destR, GraphicsUnit.Pixel);
+                    bmpThumbnailPiece.Dispose();
+                    imgTile.Dispose();
 
                 }
             }
@@ -1435,9 +1466,9 @@ namespace QuavaRio
 
         /// <summary>
         /// Writes the length prefix that GetCStringLength reads, then the text as UTF-16, two bytes
-        /// per char. Under 255 chars the prefix is one byte. From 255 to 65535 it is 0xFF plus two
+        /// per char. Under 255 chars the prefix is one byte. From 255 to 65533 it is 0xFF plus two
         /// little-endian bytes; for example, 300 chars gives FF 2C 01. Longer strings use FF FF FF
-        /// plus four bytes.
+        /// plus four bytes, since FE FF and FF FF after 0xFF are markers to the reader.
         /// </summary>
         private void SaveString(BinaryWriter bw, string strSaved)
         {
@@ -1447,7 +1478,7 @@ namespace QuavaRio
             {
                 bw.Write((byte)strSaved.Length);
             }
-            else if (strSaved.Length >= 255 && strSaved.Length < 65536)
+            else if (strSaved.Length >= 255 && strSaved.Length < 65534)
             {
                 bw.Write((byte)0xFF);
                 bw.Write(str03[0]);

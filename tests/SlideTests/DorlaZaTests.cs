@@ -151,7 +151,9 @@ namespace SlideTests
             dz.OpenSlice(strPath);
             string strKept = dz.SaveMarkInfo("tumor", "Rectangle", "d1", "{}");
             string strDeleted = dz.SaveMarkInfo("gone", "Ellipse", "d2", "{}");
-            dz.ModifyMarkInfo(strKept, "tumor2", "Rectangle", "d3", "{\"a\":1}");
+            // 65534 chars would give the length bytes FE FF, which the reader takes for a marker.
+            string strLong = new string('d', 65534);
+            dz.ModifyMarkInfo(strKept, "tumor2", "Rectangle", strLong, "{\"a\":1}");
             dz.DeleteMarkInfo(strDeleted);
             string strCommon = dz.CreateCommonInfo("DAPI", "json", "{}");
             string strCommonDeleted = dz.CreateCommonInfo("x", "text", "y");
@@ -161,7 +163,7 @@ namespace SlideTests
 
             dz.OpenSlice(strPath);
             MarkInfo mi = Assert.Single(dz.GetMark());
-            Assert.Equal(new[] { strKept, "tumor2", "Rectangle", "d3", "{\"a\":1}" }, new[] { mi.strId, mi.strName, mi.strShape, mi.strDescription, mi.strInfo });
+            Assert.Equal(new[] { strKept, "tumor2", "Rectangle", strLong, "{\"a\":1}" }, new[] { mi.strId, mi.strName, mi.strShape, mi.strDescription, mi.strInfo });
             CommonInfo ci = Assert.Single(dz.GetCommonInfoList());
             Assert.Equal(new[] { strCommon, "DAPI", "json", "{\"iRed\":5}" }, new[] { ci.strCommonInfoId, ci.strCommonName, ci.strDataType, ci.strDataValue });
             Assert.Equal("0.25", dz.GetSlideInfo()["SliceInfo"].dicSectionInfo["MicrometersPerPixel"]);
