@@ -392,9 +392,13 @@ namespace SliceInterface
             Mat matSum = listMS[0];
             for (int i = 1; i < listMS.Count; i++)
             {
-                if (!listMS[i].Empty())
+                if (matSum.Empty())
                 {
-                    matSum = matSum.Empty() ? listMS[i] : matSum + listMS[i];
+                    matSum = listMS[i];
+                }
+                else if (!listMS[i].Empty())
+                {
+                    matSum = matSum + listMS[i];
                 }
             }
             MemoryStream msTemp = matSum.Clone().ToMemoryStream();

@@ -1,5 +1,6 @@
 // Replacement for OpenCvSharp.Extensions' BitmapConverter.ToMat (the OpenCvSharp4.Extensions package is
-// not served here), written on the served OpenCvSharp4: a System.Drawing bitmap becomes a 3-channel BGR Mat.
+// not served here), written on the served OpenCvSharp4: a System.Drawing bitmap becomes a BGR Mat, with a fourth
+// (alpha) channel when the bitmap has 32 bits a pixel.
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -10,13 +11,14 @@ namespace OpenCvSharp.Extensions
     {
         public static Mat ToMat(Bitmap bmpSource)
         {
-            Mat matResult = new Mat(bmpSource.Height, bmpSource.Width, MatType.CV_8UC3);
+            int iChannels = Image.GetPixelFormatSize(bmpSource.PixelFormat) == 32 ? 4 : 3;
+            Mat matResult = new Mat(bmpSource.Height, bmpSource.Width, iChannels == 4 ? MatType.CV_8UC4 : MatType.CV_8UC3);
             Rectangle rectAll = new Rectangle(0, 0, bmpSource.Width, bmpSource.Height);
-            // 24bpp GDI+ pixels are stored B, G, R, the channel order of OpenCV.
-            BitmapData bdSource = bmpSource.LockBits(rectAll, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            // GDI+ pixels are stored B, G, R (and A), the channel order of OpenCV.
+            BitmapData bdSource = bmpSource.LockBits(rectAll, ImageLockMode.ReadOnly, iChannels == 4 ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb);
             try
             {
-                byte[] btRow = new byte[bmpSource.Width * 3];
+                byte[] btRow = new byte[bmpSource.Width * iChannels];
                 for (int iRow = 0; iRow < bmpSource.Height; iRow++)
                 {
                     Marshal.Copy(bdSource.Scan0 + iRow * bdSource.Stride, btRow, 0, btRow.Length);

@@ -855,7 +855,7 @@ namespace EvriZo
         {
             // The white mask matches the 256x256 tile size. Each tile gets its own mask, so only
             // the part of the ellipse that overlaps this tile is drawn.
-            Mat matEillpegb = new Mat(256, 256, MatType.CV_8UC3, Scalar.White);//全白图像用来抠图画椭圆
+            Mat matEillpegb = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
 
             // The center is shifted from region pixels to this tile's pixels. For example, a
             // center at (600, 300) on the tile whose origin is (512, 256) is drawn at (88, 44),
@@ -889,7 +889,7 @@ namespace EvriZo
         /// <returns></returns>
         private Mat GetEllipseMatDicom(int iRelativeAngle, double dEllipseLongAxis, double dEllipseMinorAxis, Point pCenterPoint, int iCol, int iRow, Mat matImageToMat)
         {
-            Mat matEillpegb = new Mat(256, 256, MatType.CV_8UC3, Scalar.White);//全白图像用来抠图画椭圆
+            Mat matEillpegb = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
 
             OpenCvSharp.Point pCenter = new OpenCvSharp.Point(pCenterPoint.X - iCol, pCenterPoint.Y - iRow);//椭圆中心点
 

@@ -689,7 +689,7 @@ namespace EvriZo
         /// </summary>
         private Mat GetPolygonMat(List<Point> listNewPoint, int iCol, int iRow, Mat matImageToMat)
         {
-            Mat matDrawing = new Mat(256, 256, MatType.CV_8UC3, Scalar.White);
+            Mat matDrawing = new Mat(256, 256, matImageToMat.Type(), Scalar.White);
             List<List<OpenCvSharp.Point>> ListListPoints = new List<List<OpenCvSharp.Point>>();
             List<OpenCvSharp.Point> ListPoints = new List<OpenCvSharp.Point>();
             // Starts at 4 to skip the bounding-box corners that GetBounding stores first.
@@ -702,7 +702,7 @@ namespace EvriZo
 
             Cv2.DrawContours(matDrawing, ListListPoints, 0, Scalar.Black, -1);
 
-            // The sizes must match: both mats are 256 by 256, three channels.
+            // The sizes must match: both mats are 256 by 256, with the tile's channels.
             return matImageToMat + matDrawing;
         }
     }

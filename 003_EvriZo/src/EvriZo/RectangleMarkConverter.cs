@@ -768,13 +768,13 @@ namespace EvriZo
         /// Blanks pixels outside the mark polygon on one 256 x 256 tile. The mask is white with the
         /// polygon filled black, and the addition saturates, so outside pixels become white and
         /// inside pixels keep their value. The polygon is shifted by the tile's pixel origin, and
-        /// points that fall off the tile are clipped by the drawing. The mask size assumes
-        /// 3-channel 256 x 256 tiles. The parameter names do not match the order callers pass, and
+        /// points that fall off the tile are clipped by the drawing. The mask assumes 256 x
+        /// 256 tiles and takes the tile's channels. The parameter names do not match the order callers pass, and
         /// the points are used in the order given.
         /// </summary>
         Mat GetRanctangleMat(Point pPixelLeftTop, Point pPixelRightTop, Point pPixelLeftBottom, Point pPixelRightBottom, int iCol, int iRow, Mat matImageToMat)
         {
-            Mat rectDraw = new Mat(256, 256, MatType.CV_8UC3, Scalar.White);
+            Mat rectDraw = new Mat(256, 256, matImageToMat.Type(), Scalar.White);
             List<List<OpenCvSharp.Point>> cnts = new List<List<OpenCvSharp.Point>>();
             var ptsPolygon = new List<OpenCvSharp.Point>();
 
