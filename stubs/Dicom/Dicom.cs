@@ -81,6 +81,7 @@ namespace Dicom
         }
 
         public static readonly DicomUID JPEGProcess1 = new DicomUID("1.2.840.10008.1.2.4.50");
+        public static readonly DicomUID VLWholeSlideMicroscopyImageStorage = new DicomUID("1.2.840.10008.5.1.4.1.1.77.1.6");
     }
 
     public abstract class DicomItem

@@ -561,7 +561,12 @@ namespace EvriZo
         public void StartConverter()
         {
             // A job stopped earlier (state 152) is resumed before any waiting job (state 154) is
-            // begun. Only one job is started per call, and the first match wins.
+            // begun. Only one job is started per call, and the first match wins; none while a job
+            // is converting, so one runs at a time.
+            if (CheckBoolConverting())
+            {
+                return;
+            }
             for (int i = 0; i < sConverterListBox.Children.Count; i++)//已开始解析的
             {
                 Grid gTemp = sConverterListBox.Children[i] as Grid;

@@ -339,6 +339,7 @@ namespace EvriZo
                                     // This trims the last path segment from strExportFolderPath,
                                     // leaving the parent folder.
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
 
@@ -376,7 +377,11 @@ namespace EvriZo
                             }
                             catch
                             {
-                                continue;
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".tif");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
                             }
 
                         }
@@ -547,6 +552,7 @@ namespace EvriZo
                                     tTiff.Close();
                                     File.Delete(strExportFolderPath + ".svs");
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
 
@@ -579,7 +585,11 @@ namespace EvriZo
                             }
                             catch
                             {
-                                continue;
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".svs");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
                             }
 
                         }
@@ -711,9 +721,9 @@ namespace EvriZo
         /// <param name="frtType"></param>
         private void ExportDCMTask(int iLeft, int iRight, int iTop, int iBottom, int iInterfaceLevel, System.Windows.Controls.Label lState, ProgressBar pbProgress, RotateFlipType frtType)
         {
-            // New UIDs are made for every export, so separate exports never share a series or
-            // study.
-            DicomUID SOPClassUIDVL = DicomUID.Generate();
+            // The SOP class is the standard whole-slide image class. New UIDs are made for every
+            // export, so separate exports never share a series or study.
+            DicomUID SOPClassUIDVL = DicomUID.VLWholeSlideMicroscopyImageStorage;
             DicomUID SeriesInstanceUIDVL = DicomUID.Generate();
             DicomUID StudyInstanceUIDVL = DicomUID.Generate();
 
@@ -776,6 +786,7 @@ namespace EvriZo
                                     pbProgress.Visibility = Visibility.Collapsed;
                                 }));
                                 // On cancel, nothing is saved, and the partial dataset is dropped.
+                                zsSlide.CloseSlide();
                                 return;
                             }
 
@@ -818,9 +829,11 @@ namespace EvriZo
                                 }
                             }));
                         }
-                        catch (Exception)
+                        catch
                         {
-                            continue;
+                            // A failed tile ends the export as failed, and no file with a gap is left.
+                            ShowStopped(lState, pbProgress, 150);
+                            return;
                         }
                     }
                 }
@@ -836,6 +849,7 @@ namespace EvriZo
 
                 // The file name combines the slide name and the export level.
                 dicmfile.Save(strExportFolderPath + '\\' + strSlideName + '_' + iInterfaceLevel.ToString() + ".dcm");     //存储为*.dcm
+                zsSlide.CloseSlide();
 
             });
         }

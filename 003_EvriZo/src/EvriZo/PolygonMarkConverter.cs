@@ -259,6 +259,7 @@ namespace EvriZo
                                     tTiff.Close();
                                     File.Delete(strExportFolderPath + ".tif");
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
 
@@ -296,7 +297,11 @@ namespace EvriZo
                             }
                             catch
                             {
-
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".tif");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
                             }
                         }
                     }
@@ -434,6 +439,7 @@ namespace EvriZo
                                     tTiff.Close();
                                     File.Delete(strExportFolderPath + ".svs");
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
 
@@ -467,7 +473,11 @@ namespace EvriZo
                             }
                             catch
                             {
-
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".svs");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
                             }
                         }
                     }
@@ -564,9 +574,9 @@ namespace EvriZo
 
         private void ExportDCMTask(int iLeft, int iRight, int iTop, int iBottom, int iInterfaceLevel, Label lState, ProgressBar pbProgress, RotateFlipType frtType)
         {
-            // Fresh UIDs are made for each export, so separate exports never share a study or
-            // series.
-            var SOPClassUID = DicomUID.Generate();
+            // The SOP class is the standard whole-slide image class. Fresh UIDs are made for each
+            // export, so separate exports never share a study or series.
+            var SOPClassUID = DicomUID.VLWholeSlideMicroscopyImageStorage;
             var SeriesInstanceUID = DicomUID.Generate();
             var StudyInstanceUID = DicomUID.Generate();
 
@@ -623,6 +633,7 @@ namespace EvriZo
                                     lState.Content = strState;
                                     pbProgress.Visibility = Visibility.Collapsed;
                                 }));
+                                zsSlide.CloseSlide();
                                 return;
                             }
 
@@ -662,9 +673,11 @@ namespace EvriZo
                                 }
                             }));
                         }
-                        catch (Exception ex)
+                        catch
                         {
-
+                            // A failed tile ends the export as failed, and no file with a gap is left.
+                            ShowStopped(lState, pbProgress, 150);
+                            return;
                         }
                     }
                 }
@@ -679,6 +692,7 @@ namespace EvriZo
                 }
 
                 dcmFile.Save(strExportFolderPath + "\\" + strSlideName + "_" + iInterfaceLevel.ToString() + ".dcm");
+                zsSlide.CloseSlide();
             });
         }
 

@@ -305,6 +305,7 @@ namespace EvriZo
                                     //为下次导出做准备
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
 
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
                                 using (Image imgTile = zsSlide.GetTileImageForExport(iInterfaceLevel, 0, i, j))
@@ -339,7 +340,14 @@ namespace EvriZo
                                     }
                                 }), null);
                             }
-                            catch { continue; }
+                            catch
+                            {
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".tif");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
+                            }
                         }
                     }
                     tTiff.Close();
@@ -505,6 +513,7 @@ namespace EvriZo
                                     //为下次导出做准备
                                     strExportFolderPath = strExportFolderPath.Substring(0, strExportFolderPath.LastIndexOf("\\"));
 
+                                    zsSlide.CloseSlide();
                                     return;
                                 }
                                 using (Image imgTile = zsSlide.GetTileImageForExport(iInterfaceLevel, 0, i, j))
@@ -534,7 +543,14 @@ namespace EvriZo
                                     }
                                 }), null);
                             }
-                            catch { continue; }
+                            catch
+                            {
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + ".svs");
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
+                            }
                         }
                     }
                     tTiff.Close();
@@ -658,9 +674,9 @@ namespace EvriZo
         /// <param name="iInterfaceLevel"></param>
         private void ExportDCMTask(int iLeft, int iRight, int iTop, int iBottom, int iInterfaceLevel, Label lState, ProgressBar pbProgress)
         {
-            // Fresh UIDs are made for each export, so repeated exports never share a study or a
-            // series.
-            DicomUID SOPClassUID = DicomUID.Generate();
+            // The SOP class is the standard whole-slide image class. Fresh UIDs are made for each
+            // export, so repeated exports never share a study or a series.
+            DicomUID SOPClassUID = DicomUID.VLWholeSlideMicroscopyImageStorage;
             DicomUID SeriesInstanceUID = DicomUID.Generate();
             DicomUID StudyInstanceUID = DicomUID.Generate();
 
@@ -709,6 +725,7 @@ namespace EvriZo
                                     lState.Content = strState;
                                     pbProgress.Visibility = Visibility.Hidden;
                                 }), null);
+                                zsSlide.CloseSlide();
                                 return;
                             }
                             using (Image imgTile = zsSlide.GetTileImageForExport(iInterfaceLevel, 0, j, i))
@@ -749,7 +766,12 @@ namespace EvriZo
                             }), null);
 
                         }
-                        catch (Exception) { continue; }
+                        catch
+                        {
+                            // A failed tile ends the export as failed, and no file with a gap is left.
+                            ShowStopped(lState, pbProgress, 150);
+                            return;
+                        }
                     }
                 }
 
@@ -762,6 +784,7 @@ namespace EvriZo
                     Directory.CreateDirectory(strExportFolderPath);
                 }
                 dcmFile.Save(strExportFolderPath + "\\" + strSlideName + "_" + iInterfaceLevel.ToString() + ".dcm");
+                zsSlide.CloseSlide();
             });
         }
         /// <summary>

@@ -191,7 +191,7 @@ namespace EvriZo
                 DicomOtherByteFragment dicomFragment = new DicomOtherByteFragment(DicomTag.PixelData);
                 DicomFile dcmFile = new DicomFile();
                 DicomDataset dataset = new DicomDataset();
-                dataset.Add(DicomTag.SOPClassUID, DicomUID.Generate());
+                dataset.Add(DicomTag.SOPClassUID, DicomUID.VLWholeSlideMicroscopyImageStorage);
                 dataset.Add(DicomTag.SeriesInstanceUID, DicomUID.Generate());
                 dataset.Add(DicomTag.StudyInstanceUID, DicomUID.Generate());
                 dataset.Add(DicomTag.InstanceNumber, iLevel + 1);
@@ -206,7 +206,16 @@ namespace EvriZo
                             ShowStopped(lState, pbProgress);
                             return;
                         }
-                        dicomFragment.Fragments.Add(new MemoryByteBuffer(GetExportTile(iLevel, i, j)));
+                        try
+                        {
+                            dicomFragment.Fragments.Add(new MemoryByteBuffer(GetExportTile(iLevel, i, j)));
+                        }
+                        catch
+                        {
+                            // A failed tile ends the export as failed, and no file with a gap is left.
+                            ShowStopped(lState, pbProgress, 150);
+                            return;
+                        }
                         ShowProgress(++iNumber, iTotalCount, iDelta, lState, pbProgress);
                     }
                 }
@@ -284,8 +293,19 @@ namespace EvriZo
                                 ShowStopped(lState, pbProgress);
                                 return;
                             }
-                            byte[] btTile = GetExportTile(iLevel, i, j);
-                            tTiff.WriteRawTile(tTiff.ComputeTile(i * 256, j * 256, 0, 0), btTile, btTile.Length);
+                            try
+                            {
+                                byte[] btTile = GetExportTile(iLevel, i, j);
+                                tTiff.WriteRawTile(tTiff.ComputeTile(i * 256, j * 256, 0, 0), btTile, btTile.Length);
+                            }
+                            catch
+                            {
+                                // A failed tile ends the export as failed, and no file with a gap is left.
+                                tTiff.Close();
+                                File.Delete(strExportFolderPath + strExtension);
+                                ShowStopped(lState, pbProgress, 150);
+                                return;
+                            }
                             ShowProgress(++iIndex, iTotalCount, iDelta, lState, pbProgress);
                         }
                     }
@@ -325,12 +345,12 @@ namespace EvriZo
         }
 
         /// <summary>
-        /// Shows the stopped state and cuts the export path back to the folder, as the mark
-        /// converters do on cancel.
+        /// Shows the stopped state, or the failed one (150) when a tile fails, closes the slide and
+        /// cuts the export path back to the folder, as the mark converters do on cancel.
         /// </summary>
-        private void ShowStopped(Label lState, ProgressBar pbProgress)
+        protected void ShowStopped(Label lState, ProgressBar pbProgress, int iState = 152)
         {
-            strState = GlobalVariable.listCurrentLanguage[152];          //"停止导出"
+            strState = GlobalVariable.listCurrentLanguage[iState];          //"停止导出" or "加载失败"
             pbProgress.Dispatcher.Invoke(new Action(() =>
             {
                 pbProgress.Value = 0;
