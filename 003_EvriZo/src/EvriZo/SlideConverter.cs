@@ -483,10 +483,10 @@ namespace EvriZo
             int iTotalCount = iWidth * iHeight + 1;
             int iDelta = (int)Math.Ceiling(iTotalCount / 100d * 4d);
             string strZYPPath = strExportFolderPath + ".zyp";
+            DorlaZa dzSource = new DorlaZa();
+            DorlaZa dzTarget = new DorlaZa();
             Task.Factory.StartNew(() =>
             {
-                DorlaZa dzSource = new DorlaZa();
-                DorlaZa dzTarget = new DorlaZa();
                 dzSource.OpenSlice(strSlidePath);
                 Rectangle rectROI = dzSource.GetThumbnailROI();
                 dzTarget.CreateSlice(strZYPPath, "1.10");
@@ -559,7 +559,14 @@ namespace EvriZo
                 dzSource.CloseSlice();
                 dzTarget.EndSlice(dicNewSliceInfo);
                 ShowProgress(iTotalCount, iTotalCount, iDelta, lState, pbProgress);
-            });
+            }).ContinueWith(tExport =>
+            {
+                // A failed tile ends the export as failed, and no unfinished file is left.
+                dzSource.CloseSlice();
+                dzTarget.CloseSlice();
+                File.Delete(strZYPPath);
+                ShowStopped(lState, pbProgress, 150);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
