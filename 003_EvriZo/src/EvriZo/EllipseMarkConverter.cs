@@ -451,6 +451,9 @@ namespace EvriZo
 
             //保存到Tiff
             byte[] loBytes = result.ToBytes(".jpeg");
+            bmpImage.Dispose();
+            matImageToMat.Dispose();
+            result.Dispose();
             // ComputeTile takes pixel coordinates, which is why iCol and iRow are multiplied by
             // 256.
             int iTileNumber = tTiff.ComputeTile(iCol, iRow, 0, (short)0);
@@ -656,6 +659,9 @@ namespace EvriZo
 
             //保存到Tiff
             byte[] loBytes = result.ToBytes(".jpeg");
+            bmpImage.Dispose();
+            matImageToMat.Dispose();
+            result.Dispose();
             // ComputeTile takes pixel coordinates.
             int iTileNumber = tTiff.ComputeTile(iCol, iRow, 0, (short)0);
             tTiff.WriteRawTile(iTileNumber, loBytes, loBytes.Length);
@@ -804,6 +810,9 @@ namespace EvriZo
                                 Mat result = GetEllipseMatDicom(iRelativeAngle - iDefaultAngle, dEllipseLongAxis, dEllipseMinorAxis, pCenterPoint, (iY - iLeft) * 256, (iX - iTop) * 256, matImageToMat);
 
                                 MemoryByteBuffer buffer = new MemoryByteBuffer(result.ToBytes(".jpeg"));
+                                bmpImage.Dispose();
+                                matImageToMat.Dispose();
+                                result.Dispose();
 
 
                                 // Each tile becomes one JPEG fragment of the encapsulated pixel

@@ -353,6 +353,9 @@ namespace EvriZo
             // The bytes are JPEG even though the variable is named png; WriteRawTile stores them
             // as they are, so the file's compression setup must be JPEG.
             var png = matDrawing.ToBytes(".jpeg");
+            imgMat.Dispose();
+            matImageToMat.Dispose();
+            matDrawing.Dispose();
 
             // ComputeTile takes pixel coordinates, so iCol and iRow must be multiples of 256
             // matching the tile size set up in the TIFF.
@@ -524,6 +527,9 @@ namespace EvriZo
 
             Mat matDrawing = GetPolygonMat(listNewPoint, iCol, iRow, matImageToMat);
             var png = matDrawing.ToBytes(".jpeg");
+            imgMat.Dispose();
+            matImageToMat.Dispose();
+            matDrawing.Dispose();
 
             int jpeg_Raw = tTiff.ComputeTile(iCol, iRow, 0, 0);
             tTiff.WriteRawTile(jpeg_Raw, png, png.Length);
@@ -647,6 +653,9 @@ namespace EvriZo
                                 // tiles.
                                 Mat matDrawing = GetPolygonMat(listNewPoint, (iX - iLeft) * 256, (iY - iTop) * 256, matImageToMat);
                                 var png = matDrawing.ToBytes(".jpeg");
+                                imgMat.Dispose();
+                                matImageToMat.Dispose();
+                                matDrawing.Dispose();
 
                                 MemoryByteBuffer buffer = new MemoryByteBuffer(png);
                                 pixelData.Fragments.Add(buffer);

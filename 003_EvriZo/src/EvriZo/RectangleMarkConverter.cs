@@ -404,6 +404,8 @@ namespace EvriZo
             // The bytes are already JPEG, so WriteRawTile stores them as they are. This needs the
             // file to be set up for JPEG tiles.
             byte[] bytesTile = imgMat.ToBytes(".jpeg");
+            imgTileSave.Dispose();
+            imgMat.Dispose();
 
             int iTileNum = tTiff.ComputeTile(iUpLeftX, iUpLeftY, 0, 0);
             tTiff.WriteRawTile(iTileNum, bytesTile, bytesTile.Length);
@@ -600,6 +602,8 @@ namespace EvriZo
                 imgMat = GetRanctangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, iUpLeftX, iUpLeftY, imgMat);
             }
             byte[] bytesTile = imgMat.ToBytes(".jpeg");
+            imgTileSave.Dispose();
+            imgMat.Dispose();
 
             int iTileNum = tTiff.ComputeTile(iUpLeftX, iUpLeftY, 0, 0);
             tTiff.WriteRawTile(iTileNum, bytesTile, bytesTile.Length);
@@ -740,6 +744,8 @@ namespace EvriZo
                                     imgMat = GetRanctangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, (j - iLeft) * 256, (i - iTop) * 256, imgMat);
                                 }
                                 MemoryByteBuffer dicomByte = new MemoryByteBuffer(imgMat.ToBytes(".jpeg"));
+                                imgTileSave.Dispose();
+                                imgMat.Dispose();
                                 dicomFragment.Fragments.Add(dicomByte);
                             }
 
