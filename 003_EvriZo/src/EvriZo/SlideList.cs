@@ -95,6 +95,8 @@ namespace EvriZo
                 csiSlide.strSlideName = System.IO.Path.GetFileNameWithoutExtension(strSlideItem);
                 sSlideListBox.Children.Add(CreateListItem(csiSlide,rdDirectory));
             }
+            // The new rows are unticked, so the select-all box is refreshed with them.
+            UpdateSelectAllState();
             UpdateCount();
             return true;
         }
@@ -144,7 +146,7 @@ namespace EvriZo
                             csiSlide.strSlidePath = strSlidePath;
                             // strIdTypeName[1] requires each entry to contain a '|'. Without one,
                             // the index throws and the outer catch ends the build, leaving only
-                            // the rows already added.
+                            // the rows already added, with the counts refreshed for them.
                             if(strIdTypeName[1] != "")
                             {
                                 // Example: slide "S1", entry 0 named "tumor" on a rectangle gives
@@ -188,6 +190,8 @@ namespace EvriZo
             }
             catch (Exception)
             {
+                UpdateSelectAllState();
+                UpdateCount();
             }
         }
 
