@@ -19,7 +19,10 @@ namespace CommonClassLibrary
                 sw.Close();
                 bIsCreateFile = true;
             }
-            IniSetting iniSeting = new IniSetting(sFileName);
+            // A file that cannot be read is left as it is, not rewritten with the new key alone.
+            IniSetting iniSeting = new IniSetting();
+            if (!iniSeting.InitilizeFromFile(sFileName))
+                return;
             int iIndex = iniSeting.findSegment(sSegmentName);
             if (bIsCreateFile || iIndex < 0)//如果没有文件 || 没有节点，创建之。
             {
@@ -255,17 +258,23 @@ namespace CommonClassLibrary
             {
                 return 2;
             }
-            for (int i = 0; i < SegmentList.Length; i++)
+            try
             {
-                sw.WriteLine("");
-                sw.WriteLine("[" + SegmentList[i].Name + "]");
-                for (int j = 0; j < SegmentList[i].Length; j++)
+                for (int i = 0; i < Length; i++)
                 {
-                    if (SegmentList[i].getItem(j) != null)
-                        sw.WriteLine(SegmentList[i].getItem(j).toString());
+                    sw.WriteLine("");
+                    sw.WriteLine("[" + SegmentList[i].Name + "]");
+                    for (int j = 0; j < SegmentList[i].Length; j++)
+                    {
+                        if (SegmentList[i].getItem(j) != null)
+                            sw.WriteLine(SegmentList[i].getItem(j).toString());
+                    }
                 }
             }
-            sw.Close();
+            finally
+            {
+                sw.Close();
+            }
             return 0;
         }
 
@@ -318,7 +327,7 @@ namespace CommonClassLibrary
                 return false;
             for (int i = 0; i < keyList.Length; i++)
             {
-                if (keyList[i].Name.Equals(key))
+                if (keyList[i] != null && keyList[i].Name.Equals(key))
                 {
                     return true;
                 }
@@ -334,7 +343,7 @@ namespace CommonClassLibrary
                 return "";
             for (int i = 0; i < keyList.Length; i++)
             {
-                if (keyList[i].Name.Equals(key))
+                if (keyList[i] != null && keyList[i].Name.Equals(key))
                 {
                     return keyList[i].Value;
                 }
@@ -346,9 +355,11 @@ namespace CommonClassLibrary
         /// </summary>
         public void setKeyValue(string key, string values, Boolean encrypt)
         {
+            if (keyList == null)
+                return;
             for (int i = 0; i < keyList.Length; i++)
             {
-                if (keyList[i].Name.Equals(key))
+                if (keyList[i] != null && keyList[i].Name.Equals(key))
                 {
                     keyList[i].Value = values;
                     keyList[i].ifEncrypt = encrypt;

@@ -31,6 +31,12 @@ namespace SlideTests
                 Assert.Contains("Key=[S]", strText);
                 Assert.DoesNotContain("secret", strText);
                 Assert.Equal("secret", IniSetting.GetKey(strFile, "Other", "Key"));
+
+                // A deleted key is passed over by later lookups and writes.
+                iniSetting.getItem(iniSetting.findSegment("Custom")).deleteKey("Language");
+                Assert.Equal("D:\\in", iniSetting.getKeyValue("Custom", "OldInputPath"));
+                iniSetting.setKeyValue("Custom", "OldInputPath", "E:\\in", false);
+                Assert.False(iniSetting.getItem(iniSetting.findSegment("Custom")).CheckKeyExist("Language"));
             }
             finally
             {
