@@ -15,6 +15,9 @@ namespace CommonClassLibrary
 {
     public static class PublicMethods
     {
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public static Process GetCurrentExeProcess()
         {
             Process examProcess = null;
@@ -315,8 +318,8 @@ namespace CommonClassLibrary
                     Microsoft.Win32.RegistryKey tmp_key = key.OpenSubKey("shell").OpenSubKey("open").OpenSubKey("command");
                     object app = tmp_key.GetValue("");
                     // Registration is skipped only when the stored command already equals this
-                    // executable path plus " %1", compared without regard to case.
-                    if (string.Equals(app.ToString(), menuName + " %1", StringComparison.OrdinalIgnoreCase))
+                    // executable path plus "%1", both quoted, compared without regard to case.
+                    if (string.Equals(app.ToString(), "\"" + menuName + "\" \"%1\"", StringComparison.OrdinalIgnoreCase))
                     {
                         return;
                     }
@@ -366,8 +369,9 @@ namespace CommonClassLibrary
                     //设置添加的菜单项
                     key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("ZYP");
                     key = key.CreateSubKey(@"shell\open\command");
-                    // "%1" is replaced by the clicked file's path when the file is opened.
-                    key.SetValue("", menuName + " %1");
+                    // "%1" is replaced by the clicked file's path when the file is opened. Both are
+                    // quoted, so a path with spaces stays one argument.
+                    key.SetValue("", "\"" + menuName + "\" \"%1\"");
                     key.Close();
                 }
             }
@@ -389,12 +393,14 @@ namespace CommonClassLibrary
 
         public static System.Windows.Media.ImageSource ChangeBitmapToImageSource(System.Drawing.Bitmap bitmap)
         {
-            // GetHbitmap creates a GDI bitmap handle that the caller of GetHbitmap owns.
+            // GetHbitmap creates a GDI bitmap handle that the caller of GetHbitmap owns, so it is
+            // deleted once the image source holds a copy of its pixels.
             IntPtr hBitmap = bitmap.GetHbitmap();
             System.Windows.Media.ImageSource wpfBitmap =
              System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                                  hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty,
                                          System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hBitmap);
             return wpfBitmap;
         }
 
@@ -435,6 +441,8 @@ namespace CommonClassLibrary
             g.SetClip(path);
             //绘制图片，输出为不规则图像。
             g.DrawImage(srcImg, new System.Drawing.Point(0, 0));
+            path.Dispose();
+            g.Dispose();
             return outputImg;
         }
 
@@ -447,6 +455,7 @@ namespace CommonClassLibrary
             }
             finally
             {
+                DeleteObject(ptr);
             }
 
         }
