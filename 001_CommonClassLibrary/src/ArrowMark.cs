@@ -200,7 +200,7 @@ namespace CommonClassLibrary
             Label lLeft = sInfoPannel.FindName("lLeft") as Label;
             lLeft.Content = PublicMethods.listCurrentLanguage[120] + "：" + fRealLeft.ToString() + "μm";
             Label lTop = sInfoPannel.FindName("lTop") as Label;
-            lTop.Content = PublicMethods.listCurrentLanguage[120] + "：" + fRealTop.ToString() + "μm";
+            lTop.Content = PublicMethods.listCurrentLanguage[121] + "：" + fRealTop.ToString() + "μm";
         }
 
         // 计算信息提示面板中附加信息的文字
@@ -498,7 +498,11 @@ namespace CommonClassLibrary
             vbShapeBox.Width = p2.X;
             vbShapeBox.Height = p2.Y;
 
+            // A held zoom animation would hide the thickness set here, for the head as well.
+            LineShape.ApplyAnimationClock(Shape.StrokeThicknessProperty, null);
+            pArrow.ApplyAnimationClock(Shape.StrokeThicknessProperty, null);
             LineShape.StrokeThickness = fLineWidth;
+            pArrow.StrokeThickness = fLineWidth;
 
             UpdateArrow(fLineX1, fLineY1, fLineX2, fLineY2, 10);
 
@@ -541,7 +545,8 @@ namespace CommonClassLibrary
                     mE.Handled = true;
                     Label l = oSender as Label;
                     strEditToolName = l.Name;
-                    pEditStartPoint = mE.GetPosition(mainWindow);
+                    // Flipped as the moves are, so the first move gives a true delta.
+                    pEditStartPoint = PublicMethods.FlipPoint(gSlideBox, mE.GetPosition(mainWindow));
                 };
 
                 eShapeTool.MouseUp += (object oSender, MouseButtonEventArgs mE) =>

@@ -265,8 +265,8 @@ namespace CommonClassLibrary
                     Label l = oSender as Label;
                     strEditToolName = l.Name;
                     // The press point is kept for the move handle, which works by deltas from the
-                    // previous mouse position.
-                    pEditStartPoint = mE.GetPosition(mainWindow);
+                    // previous mouse position. It is flipped as the moves are.
+                    pEditStartPoint = PublicMethods.FlipPoint(gSlideBox, mE.GetPosition(mainWindow));
                 };
                 lMarkTool.MouseUp += delegate (object oSender, MouseButtonEventArgs mE)
                 {

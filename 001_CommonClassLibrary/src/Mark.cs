@@ -262,7 +262,7 @@ namespace CommonClassLibrary
                 int iSlideCurrentAngle = PublicMethods.GetElementActualAngle(mMultiScaleImage);
                 // Each mark is rebuilt from the JSON in its DataContext, because the canvas stores
                 // no Mark object. Removing a child inside this loop shifts the next child into
-                // index i, and i++ then skips it.
+                // index i, so i is stepped back to take it next.
                 for (int i = 0; i < gCurrentMarkBox.Children.Count; i++)
                 {
                     Canvas cMarkBox = gCurrentMarkBox.Children[i] as Canvas;
@@ -270,6 +270,7 @@ namespace CommonClassLibrary
                     if (miMarkInfo == null)
                     {
                         gCurrentMarkBox.Children.Remove(cMarkBox);
+                        i--;
                         continue;
                     }
                     Mark mCurrentMark = DeserializeMarkInfo(miMarkInfo, serializer, fScreenRatio);
@@ -319,6 +320,7 @@ namespace CommonClassLibrary
                     if (miMarkInfo == null)
                     {
                         gCurrentMarkBox.Children.Remove(cMarkBox);
+                        i--;
                         continue;
                     }
                     Mark mCurrentMark = DeserializeMarkInfo(miMarkInfo, serializer, fScreenRatio);
@@ -895,9 +897,8 @@ namespace CommonClassLibrary
             {
                 Thickness tMarkMargin = new Thickness(pNewMargin.X, pNewMargin.Y, 0, 0);
                 cMarkBox.BeginAnimation(FrameworkElement.MarginProperty, new ThicknessAnimation(tMarkMargin, TimeSpan.FromMilliseconds(fDurationTime)) { EasingFunction = easing }, HandoffBehavior.Compose);
-                // In the animated path only a width change is checked; height is animated together
-                // with it.
-                if (cMarkBox.Width != pNewSize.X)
+                // As above, the size is animated only when it changed.
+                if (cMarkBox.Width != pNewSize.X || cMarkBox.Height != pNewSize.Y)
                 {
                     cMarkBox.BeginAnimation(FrameworkElement.WidthProperty, new DoubleAnimation(pNewSize.X, TimeSpan.FromMilliseconds(fDurationTime)) { EasingFunction = easing }, HandoffBehavior.Compose);
                     cMarkBox.BeginAnimation(FrameworkElement.HeightProperty, new DoubleAnimation(pNewSize.Y, TimeSpan.FromMilliseconds(fDurationTime)) { EasingFunction = easing }, HandoffBehavior.Compose);

@@ -378,8 +378,8 @@ namespace CommonClassLibrary
                         QuarticEase qE = new QuarticEase();
                         qE.EasingMode = EasingMode.EaseOut;
                         DoubleAnimation dAnimaton = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime / 8)) { EasingFunction = qE };
-                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, dAnimaton, HandoffBehavior.Compose);
                         dAnimaton.AccelerationRatio = 0.3;
+                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, dAnimaton, HandoffBehavior.Compose);
                     }
                     else
                     {
@@ -408,9 +408,9 @@ namespace CommonClassLibrary
                 // time, so the array must be at least as long as the polyline's point list.
                 this.arrRestoreShapePoints[i] = PolygonShape.Points[i];
             }
-            // arrNewShapePoints refers to the same array as arrRestoreShapePoints, not a copy, so
-            // scaling during an edit also changes the restore points.
-            arrNewShapePoints = arrRestoreShapePoints;
+            // arrNewShapePoints is a copy, so the scaling during an edit leaves the restore and
+            // shape points for SaveTempEdit to scale once.
+            arrNewShapePoints = (Point[])arrRestoreShapePoints.Clone();
             // The starting size for the incremental scaling in UpdateMarkShapeWhenEdit.
             this.fTempPixelWidth = fMarkBoxPixelWidth;
             this.fTempPixelHeight = fMarkBoxPixelHeight;
@@ -568,6 +568,12 @@ namespace CommonClassLibrary
             vbShapeBox.ApplyAnimationClock(Viewbox.HeightProperty, null);
             vbShapeBox.Width = pNewSize.X;
             vbShapeBox.Height = pNewSize.Y;
+            // A side clamped to zero keeps the points and the size they were last scaled to, so
+            // the shape comes back when the side grows again.
+            if (pNewSize.X == 0 || pNewSize.Y == 0)
+            {
+                return;
+            }
 
             int iLength = this.arrShapePoints.Length;
             // The ratio is taken against the size from the previous call, and the temporary size

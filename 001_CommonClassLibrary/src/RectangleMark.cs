@@ -394,13 +394,13 @@ namespace CommonClassLibrary
                     RectangleShape.BeginAnimation(WidthProperty
                         , new DoubleAnimation(pNewSize.X, TimeSpan.FromMilliseconds(fDurationTime))
                         {
-                            EasingFunction = new CubicEase()
+                            EasingFunction = easing
                         }, HandoffBehavior.Compose
                         );
                     RectangleShape.BeginAnimation(HeightProperty
                         , new DoubleAnimation(pNewSize.Y, TimeSpan.FromMilliseconds(fDurationTime))
                         {
-                            EasingFunction = new CubicEase()
+                            EasingFunction = easing
                         }, HandoffBehavior.Compose
                         );
                 }
