@@ -322,11 +322,13 @@ namespace SliceInterface
             {
                 for (int y = 0; y < realcount; y++)
                 {
-                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(iChannel, 9, iFlat, iX * realcount + x, iY * realcount + y));
+                    System.Drawing.Image imgTile = ZYSlide.GetTileImage(iChannel, 9, iFlat, iX * realcount + x, iY * realcount + y);
+                    Bitmap bitmap = new Bitmap(imgTile);
                     Rectangle destRect = new Rectangle(x * 256, y * 256, 256, 256);
                     Rectangle rootRect = new Rectangle(0, 0, 256, 256);
                     g.DrawImage(bitmap, destRect, rootRect, GraphicsUnit.Pixel);
                     bitmap.Dispose();
+                    imgTile.Dispose();
                 }
             }
             g.Dispose();
@@ -363,11 +365,13 @@ namespace SliceInterface
             {
                 for (int y = 0; y < realcount; y++)
                 {
-                    Bitmap bitmap = new Bitmap(ZYSlide.GetTileImage(9, iFlat, iX * realcount + x, iY * realcount + y));
+                    System.Drawing.Image imgTile = ZYSlide.GetTileImage(9, iFlat, iX * realcount + x, iY * realcount + y);
+                    Bitmap bitmap = new Bitmap(imgTile);
                     Rectangle destRect = new Rectangle(x * 256, y * 256, 256, 256);
                     Rectangle rootRect = new Rectangle(0, 0, 256, 256);
                     g.DrawImage(bitmap, destRect, rootRect, GraphicsUnit.Pixel);
                     bitmap.Dispose();
+                    imgTile.Dispose();
                 }
             }
             g.Dispose();
