@@ -378,10 +378,10 @@ namespace EvriZo
                             catch
                             {
                                 // A failed tile ends the export as failed, and no file with a gap is left.
-                                tTiff.Close();
-                                File.Delete(strExportFolderPath + ".tif");
-                                ShowStopped(lState, pbProgress, 150);
-                                return;
+                                if (EndFailedExport(iIndex, iTotalCount, tTiff, strExportFolderPath + ".tif", lState, pbProgress))
+                                {
+                                    return;
+                                }
                             }
 
                         }
@@ -589,10 +589,10 @@ namespace EvriZo
                             catch
                             {
                                 // A failed tile ends the export as failed, and no file with a gap is left.
-                                tTiff.Close();
-                                File.Delete(strExportFolderPath + ".svs");
-                                ShowStopped(lState, pbProgress, 150);
-                                return;
+                                if (EndFailedExport(iIndex, iTotalCount, tTiff, strExportFolderPath + ".svs", lState, pbProgress))
+                                {
+                                    return;
+                                }
                             }
 
                         }
@@ -841,8 +841,10 @@ namespace EvriZo
                         catch
                         {
                             // A failed tile ends the export as failed, and no file with a gap is left.
-                            ShowStopped(lState, pbProgress, 150);
-                            return;
+                            if (EndFailedExport(iNumber, iTotalCount, null, null, lState, pbProgress))
+                            {
+                                return;
+                            }
                         }
                     }
                 }

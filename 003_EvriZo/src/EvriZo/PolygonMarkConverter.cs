@@ -298,10 +298,10 @@ namespace EvriZo
                             catch
                             {
                                 // A failed tile ends the export as failed, and no file with a gap is left.
-                                tTiff.Close();
-                                File.Delete(strExportFolderPath + ".tif");
-                                ShowStopped(lState, pbProgress, 150);
-                                return;
+                                if (EndFailedExport(iIndex, iTotalCount, tTiff, strExportFolderPath + ".tif", lState, pbProgress))
+                                {
+                                    return;
+                                }
                             }
                         }
                     }
@@ -477,10 +477,10 @@ namespace EvriZo
                             catch
                             {
                                 // A failed tile ends the export as failed, and no file with a gap is left.
-                                tTiff.Close();
-                                File.Delete(strExportFolderPath + ".svs");
-                                ShowStopped(lState, pbProgress, 150);
-                                return;
+                                if (EndFailedExport(iIndex, iTotalCount, tTiff, strExportFolderPath + ".svs", lState, pbProgress))
+                                {
+                                    return;
+                                }
                             }
                         }
                     }
@@ -685,8 +685,10 @@ namespace EvriZo
                         catch
                         {
                             // A failed tile ends the export as failed, and no file with a gap is left.
-                            ShowStopped(lState, pbProgress, 150);
-                            return;
+                            if (EndFailedExport(iNumber, iTotalCount, null, null, lState, pbProgress))
+                            {
+                                return;
+                            }
                         }
                     }
                 }

@@ -209,14 +209,16 @@ namespace EvriZo
                         try
                         {
                             dicomFragment.Fragments.Add(new MemoryByteBuffer(GetExportTile(iLevel, i, j)));
+                            ShowProgress(++iNumber, iTotalCount, iDelta, lState, pbProgress);
                         }
                         catch
                         {
                             // A failed tile ends the export as failed, and no file with a gap is left.
-                            ShowStopped(lState, pbProgress, 150);
-                            return;
+                            if (EndFailedExport(iNumber, iTotalCount, null, null, lState, pbProgress))
+                            {
+                                return;
+                            }
                         }
-                        ShowProgress(++iNumber, iTotalCount, iDelta, lState, pbProgress);
                     }
                 }
                 dataset.Add(dicomFragment);
@@ -297,16 +299,16 @@ namespace EvriZo
                             {
                                 byte[] btTile = GetExportTile(iLevel, i, j);
                                 tTiff.WriteRawTile(tTiff.ComputeTile(i * 256, j * 256, 0, 0), btTile, btTile.Length);
+                                ShowProgress(++iIndex, iTotalCount, iDelta, lState, pbProgress);
                             }
                             catch
                             {
                                 // A failed tile ends the export as failed, and no file with a gap is left.
-                                tTiff.Close();
-                                File.Delete(strExportFolderPath + strExtension);
-                                ShowStopped(lState, pbProgress, 150);
-                                return;
+                                if (EndFailedExport(iIndex, iTotalCount, tTiff, strExportFolderPath + strExtension, lState, pbProgress))
+                                {
+                                    return;
+                                }
                             }
-                            ShowProgress(++iIndex, iTotalCount, iDelta, lState, pbProgress);
                         }
                     }
                     tTiff.Close();
@@ -342,6 +344,26 @@ namespace EvriZo
                     pbProgress.Value = fPercent;
                 }
             }));
+        }
+
+        /// <summary>
+        /// Ends an export whose tile failed: the unfinished file, if any, is closed and deleted and
+        /// the row shows the failed state. Once every tile is done, an error comes from the next job
+        /// that this one starts, so the export goes on to finish and false is returned.
+        /// </summary>
+        protected bool EndFailedExport(int iDone, int iTotalCount, Tiff tTiff, string strFile, Label lState, ProgressBar pbProgress)
+        {
+            if (iDone == iTotalCount)
+            {
+                return false;
+            }
+            if (tTiff != null)
+            {
+                tTiff.Close();
+                File.Delete(strFile);
+            }
+            ShowStopped(lState, pbProgress, 150);
+            return true;
         }
 
         /// <summary>
