@@ -124,8 +124,6 @@ namespace QuavaRio
                     fsSlice.Read(btImage, 0, iPreviewDataLength);
                     retMS = new MemoryStream(btImage);
 
-                    fsSlice.Close();
-
                     #endregion
                 }
             }
@@ -208,8 +206,6 @@ namespace QuavaRio
                     Byte[] btImage = new Byte[iPreviewDataLength];//设置缓冲区的大小
                     fsSlice.Read(btImage, 0, iPreviewDataLength);
                     retMS = new MemoryStream(btImage);
-
-                    fsSlice.Close();
                     #endregion
                 }
             }

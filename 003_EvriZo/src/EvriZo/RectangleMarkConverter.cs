@@ -799,9 +799,9 @@ namespace EvriZo
         /// Blanks pixels outside the mark polygon on one 256 x 256 tile. The mask is white with the
         /// polygon filled black, and the addition saturates, so outside pixels become white and
         /// inside pixels keep their value. The polygon is shifted by the tile's pixel origin, and
-        /// points that fall off the tile are clipped by the drawing. The mask assumes 256 x
-        /// 256 tiles and takes the tile's channels. The parameter names do not match the order callers pass, and
-        /// the points are used in the order given.
+        /// points that fall off the tile are clipped by the drawing. The mask assumes 256 x 256
+        /// tiles and takes the tile's channels. The parameter names do not match the order callers
+        /// pass, and the points are used in the order given.
         /// </summary>
         Mat GetRanctangleMat(Point pPixelLeftTop, Point pPixelRightTop, Point pPixelLeftBottom, Point pPixelRightBottom, int iCol, int iRow, Mat matImageToMat)
         {

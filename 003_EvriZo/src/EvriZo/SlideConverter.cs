@@ -507,13 +507,13 @@ namespace EvriZo
             string strZYPPath = strExportFolderPath + ".zyp";
             DorlaZa dzSource = new DorlaZa();
             DorlaZa dzTarget = new DorlaZa();
+            int iIndex = 0;
             Task.Factory.StartNew(() =>
             {
                 dzSource.OpenSlice(strSlidePath);
                 Rectangle rectROI = dzSource.GetThumbnailROI();
                 dzTarget.CreateSlice(strZYPPath, "1.10");
                 Dictionary<System.Drawing.Point, byte[]> dicTiles = new Dictionary<System.Drawing.Point, byte[]>();
-                int iIndex = 0;
                 for (int j = 0; j < iHeight; j++)
                 {
                     for (int i = 0; i < iWidth; i++)
@@ -580,14 +580,18 @@ namespace EvriZo
                 dicNewSliceInfo["FlatNum"] = "1";
                 dzSource.CloseSlice();
                 dzTarget.EndSlice(dicNewSliceInfo);
-                ShowProgress(iTotalCount, iTotalCount, iDelta, lState, pbProgress);
+                ShowProgress(++iIndex, iTotalCount, iDelta, lState, pbProgress);
             }).ContinueWith(tExport =>
             {
-                // A failed tile ends the export as failed, and no unfinished file is left.
+                // A failed tile ends the export as failed, and no unfinished file is left. An error
+                // from the last step, which starts the next job, leaves the finished file.
                 dzSource.CloseSlice();
                 dzTarget.CloseSlice();
-                File.Delete(strZYPPath);
-                ShowStopped(lState, pbProgress, 150);
+                if (iIndex != iTotalCount)
+                {
+                    File.Delete(strZYPPath);
+                    ShowStopped(lState, pbProgress, 150);
+                }
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
