@@ -106,11 +106,11 @@ namespace CommonClassLibrary
             bInfoPannelBorder.Visibility = Visibility.Visible;
             sInfoPannel = bInfoPannelBorder.Child as StackPanel;
             Label lWidthLabel = sInfoPannel.FindName("lWidth") as Label;
-            lWidthLabel.Content = PublicMethods.listCurrentLanguage[122] + "：" + fRealWidth.ToString() + "μm";
+            lWidthLabel.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkWidth] + "：" + fRealWidth.ToString() + "μm";
             Label lHeightLabel = sInfoPannel.FindName("lHeight") as Label;
-            lHeightLabel.Content = PublicMethods.listCurrentLanguage[123] + "：" + fRealHeight.ToString() + "μm";
+            lHeightLabel.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkHeight] + "：" + fRealHeight.ToString() + "μm";
             Label lAreaLabel = sInfoPannel.FindName("lArea") as Label;
-            lAreaLabel.Content = PublicMethods.listCurrentLanguage[124] + "：" + strRealArea + "μm²";
+            lAreaLabel.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkArea] + "：" + strRealArea + "μm²";
         }
 
         public override void MouseDownForDrawShape(Point pScreenMouseDown)

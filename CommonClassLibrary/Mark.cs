@@ -719,8 +719,8 @@ namespace CommonClassLibrary
             sInfoPannel = bInfoPannelBorder.Child as StackPanel;
             TextBlock tName = sInfoPannel.Children[0] as TextBlock;
             TextBlock tDescription = sInfoPannel.Children[1] as TextBlock;
-            tName.Text = PublicMethods.listCurrentLanguage[46] + "：" + strMarkName;
-            tDescription.Text = PublicMethods.listCurrentLanguage[48] + "：" + strMarkDescription;
+            tName.Text = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkName] + "：" + strMarkName;
+            tDescription.Text = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkDescription] + "：" + strMarkDescription;
         }
 
         public void SetDataContext(string strShapeInfo)
@@ -746,8 +746,8 @@ namespace CommonClassLibrary
             TextBlock tbName = new TextBlock();
             TextBlock tbDescription = new TextBlock();
 
-            tbName.Text = PublicMethods.listCurrentLanguage[46] + "：" + strMarkName;
-            tbDescription.Text = PublicMethods.listCurrentLanguage[48] + "：" + strMarkDescription;
+            tbName.Text = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkName] + "：" + strMarkName;
+            tbDescription.Text = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkDescription] + "：" + strMarkDescription;
 
             tbName.IsEnabled = false;
             tbDescription.IsEnabled = false;
@@ -766,8 +766,8 @@ namespace CommonClassLibrary
             Label lDelete = new Label();
 
             lHide.Content = PublicMethods.listCurrentLanguage[128];
-            lEdit.Content = PublicMethods.listCurrentLanguage[107];
-            lDelete.Content = PublicMethods.listCurrentLanguage[88];
+            lEdit.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.Edit];
+            lDelete.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.Delete];
 
             lHide.DataContext = cMarkBox;
             lEdit.DataContext = cMarkBox;
@@ -1021,8 +1021,8 @@ namespace CommonClassLibrary
             sEditBtnPannel.Orientation = Orientation.Horizontal;
             Label lSave = new Label();
             Label lCancel = new Label();
-            lSave.Content = PublicMethods.listCurrentLanguage[52];
-            lCancel.Content = PublicMethods.listCurrentLanguage[53];
+            lSave.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.Save];
+            lCancel.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.Cancel];
             lSave.DataContext = cMarkBox;
             lCancel.DataContext = cMarkBox;
 

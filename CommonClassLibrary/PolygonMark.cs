@@ -277,13 +277,13 @@ namespace CommonClassLibrary
             sInfoPannel = bInfoPannelBorder.Child as StackPanel;
 
             Label lWidth = sInfoPannel.FindName("lWidth") as Label;
-            lWidth.Content = PublicMethods.listCurrentLanguage[122] + "：" + this.fRealWidth.ToString() + "μm";
+            lWidth.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkWidth] + "：" + this.fRealWidth.ToString() + "μm";
 
             Label lHeight = sInfoPannel.FindName("lHeight") as Label;
-            lHeight.Content = PublicMethods.listCurrentLanguage[123] + "：" + this.fRealHeight.ToString() + "μm";
+            lHeight.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkHeight] + "：" + this.fRealHeight.ToString() + "μm";
 
             Label lArea = sInfoPannel.FindName("lArea") as Label;
-            lArea.Content = PublicMethods.listCurrentLanguage[124] + "：" + this.strRealArea + "μm²";
+            lArea.Content = PublicMethods.listCurrentLanguage[(int)LanguageIndex.MarkArea] + "：" + this.strRealArea + "μm²";
         }
 
         /// <summary>
