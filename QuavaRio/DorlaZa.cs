@@ -94,13 +94,13 @@ namespace QuavaRio
                     fsSlice.Seek(lTempPosition, SeekOrigin.Begin);
                     string strEncryptPosition = ReadCString(br);
                     string strEncryptSliceInfoCount = ReadCString(br);
-                    long lTemp1 = Int64.Parse(DecryptString(strEncryptPosition));
-                    long lTemp2 = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
+                    long lSliceInfoStart = Int64.Parse(DecryptString(strEncryptPosition));
+                    long lSliceInfoCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
                     #endregion
 
                     #region 读取切片信息
-                    fsSlice.Seek(lTemp1, SeekOrigin.Begin);
-                    for (int i = 0; i < lTemp2; i++)
+                    fsSlice.Seek(lSliceInfoStart, SeekOrigin.Begin);
+                    for (int i = 0; i < lSliceInfoCount; i++)
                     {
                         FileSectionInfo fileSectionInfo = new FileSectionInfo();
                         fileSectionInfo.strSectionName = ReadCString(br);
@@ -177,13 +177,13 @@ namespace QuavaRio
                     fsSlice.Seek(lTempPosition, SeekOrigin.Begin);
                     string strEncryptPosition = ReadCString(br);
                     string strEncryptSliceInfoCount = ReadCString(br);
-                    Int64 lTemp1 = Int64.Parse(DecryptString(strEncryptPosition));
-                    Int64 lTemp2 = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
+                    Int64 lSliceInfoStart = Int64.Parse(DecryptString(strEncryptPosition));
+                    Int64 lSliceInfoCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
                     #endregion
 
                     #region 读取切片信息
-                    fsSlice.Seek(lTemp1, SeekOrigin.Begin);
-                    for (int i = 0; i < lTemp2; i++)
+                    fsSlice.Seek(lSliceInfoStart, SeekOrigin.Begin);
+                    for (int i = 0; i < lSliceInfoCount; i++)
                     {
                         FileSectionInfo fileSectionInfo = new FileSectionInfo();
                         fileSectionInfo.strSectionName = ReadCString(br);
@@ -266,15 +266,15 @@ namespace QuavaRio
                 fsSlice.Seek(lSliceInfoEndPosition, SeekOrigin.Begin);
                 string strEncryptPosition = ReadCString(br);
                 string strEncryptSliceInfoCount = ReadCString(br);
-                Int64 lTemp1 = Int64.Parse(DecryptString(strEncryptPosition));
-                Int64 lTemp2 = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
+                Int64 lSliceInfoStart = Int64.Parse(DecryptString(strEncryptPosition));
+                Int64 lSliceInfoCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount));
                 #endregion
 
                 #region 读取切片信息
-                fsSlice.Seek(lTemp1, SeekOrigin.Begin);
+                fsSlice.Seek(lSliceInfoStart, SeekOrigin.Begin);
                 // Each record is a name, an Int32 pair count, then name/value string pairs. A
                 // repeated section name or key makes Dictionary.Add throw, which aborts the open.
-                for (int i = 0; i < lTemp2; i++)
+                for (int i = 0; i < lSliceInfoCount; i++)
                 {
                     FileSectionInfo fileSectionInfo = new FileSectionInfo();
                     fileSectionInfo.strSectionName = ReadCString(br);
@@ -329,11 +329,11 @@ namespace QuavaRio
                 fsSlice.Seek(lEndPosition, SeekOrigin.Begin);
                 string strEncryptPosition2 = ReadCString(br);
                 string strEncryptSliceInfoCount2 = ReadCString(br);
-                Int64 lTemp12 = Int64.Parse(DecryptString(strEncryptPosition2));
-                Int64 lTemp22 = Int64.Parse(DecryptString(strEncryptSliceInfoCount2));
+                Int64 lFileStart = Int64.Parse(DecryptString(strEncryptPosition2));
+                Int64 lFileCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount2));
 
-                fsSlice.Seek(lTemp12, SeekOrigin.Begin);
-                for (int i = 0; i < lTemp22; i++)
+                fsSlice.Seek(lFileStart, SeekOrigin.Begin);
+                for (int i = 0; i < lFileCount; i++)
                 {
                     FileSectionInfo fileSectionInfo = new FileSectionInfo();
                     fileSectionInfo.strSectionName = ReadCString(br);
@@ -355,13 +355,13 @@ namespace QuavaRio
                 fsSlice.Seek(lViewEndPosition, SeekOrigin.Begin);
                 string strEncryptPosition3 = ReadCString(br);
                 string strEncryptSliceInfoCount3 = ReadCString(br);
-                Int64 lTemp13 = Int64.Parse(DecryptString(strEncryptPosition3));
-                Int64 lTemp23 = Int64.Parse(DecryptString(strEncryptSliceInfoCount3));
+                Int64 lViewStart = Int64.Parse(DecryptString(strEncryptPosition3));
+                Int64 lViewCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount3));
 
-                fsSlice.Seek(lTemp13, SeekOrigin.Begin);
+                fsSlice.Seek(lViewStart, SeekOrigin.Begin);
                 // View section names are discarded, and all pairs go into one flat dictionary. A
                 // key repeated across view sections throws.
-                for (int i = 0; i < lTemp23; i++)
+                for (int i = 0; i < lViewCount; i++)
                 {
                     string strSectionName = ReadCString(br);
 
@@ -384,10 +384,10 @@ namespace QuavaRio
                 // Kept so that WriteAdditionalInfo can rewrite the additional block starting at
                 // this same offset.
                 lMarkStartPosition = Int64.Parse(DecryptString(strEncryptPosition4));
-                Int64 lTemp24 = Int64.Parse(DecryptString(strEncryptSliceInfoCount4));
+                Int64 lAdditionalCount = Int64.Parse(DecryptString(strEncryptSliceInfoCount4));
 
                 fsSlice.Seek(lMarkStartPosition, SeekOrigin.Begin);
-                for (int i = 0; i < lTemp24; i++)
+                for (int i = 0; i < lAdditionalCount; i++)
                 {
                     FileSectionInfo fileSectionInfo = new FileSectionInfo();
                     fileSectionInfo.strSectionName = ReadCString(br);
@@ -524,11 +524,11 @@ namespace QuavaRio
                     Image imgTile = GetTileImage(iLevel, i, j);
                     Bitmap bmpThumbnailPiece = new Bitmap(imgTile);
                     //截取矩形区域
-                    Rectangle fromR = new Rectangle(i * 256, j * 256, 256, 256);
-                    Rectangle destR = new Rectangle(0, 0, 256, 256);
+                    Rectangle destR = new Rectangle(i * 256, j * 256, 256, 256);
+                    Rectangle fromR = new Rectangle(0, 0, 256, 256);
                     // In this DrawImage overload the first rectangle is the destination and the
                     // second is the source. Each tile is placed at column i and row j.
-                    g.DrawImage(bmpThumbnailPiece, fromR, destR, GraphicsUnit.Pixel);
+                    g.DrawImage(bmpThumbnailPiece, destR, fromR, GraphicsUnit.Pixel);
 
                     bmpThumbnailPiece.Dispose();
                     imgTile.Dispose();
@@ -821,12 +821,12 @@ namespace QuavaRio
             }
             else
             {
-                Bitmap bmpWhiteBk = new Bitmap(256, 256);
-                Graphics g = Graphics.FromImage(bmpWhiteBk);
+                Bitmap bmpBlackBk = new Bitmap(256, 256);
+                Graphics g = Graphics.FromImage(bmpBlackBk);
                 g.FillRectangle(Brushes.Black, new Rectangle(0, 0, 256, 256));
-                bmpWhiteBk.Save(retMS, ImageFormat.Jpeg);
+                bmpBlackBk.Save(retMS, ImageFormat.Jpeg);
                 g.Dispose();
-                bmpWhiteBk.Dispose();
+                bmpBlackBk.Dispose();
             }
             retMS.Position = 0;
             return retMS;
@@ -1130,20 +1130,20 @@ namespace QuavaRio
 
             // The ROI origin is turned into level pixels with the same 512-per-thumbnail-pixel
             // rule used in GetROIThumbnail, and the requested offset is added at level scale.
-            float iStartX1 = (float)(iROILeft * 512 / Math.Pow(2, iLevel) + iStartX * fScale1 / fScale);
-            float iStartY1 = (float)(iROITop * 512 / Math.Pow(2, iLevel) + iStartY * fScale1 / fScale);
+            float fStartX1 = (float)(iROILeft * 512 / Math.Pow(2, iLevel) + iStartX * fScale1 / fScale);
+            float fStartY1 = (float)(iROITop * 512 / Math.Pow(2, iLevel) + iStartY * fScale1 / fScale);
 
-            int i = (int)(iStartX1 / 256);
-            int j = (int)(iStartY1 / 256);
+            int i = (int)(fStartX1 / 256);
+            int j = (int)(fStartY1 / 256);
             // This is the offset of the requested start inside the first tile, used to crop the
             // stitched block.
-            int iTemp1 = (int)(iStartX1 - i * 256);
-            int iTemp2 = (int)(iStartY1 - j * 256);
+            int iOffsetX = (int)(fStartX1 - i * 256);
+            int iOffsetY = (int)(fStartY1 - j * 256);
             // The tiles to stitch reach from that offset to the region's end.
-            int iWith = (int)Math.Ceiling((iTemp1 + iWidth * fScale1 / fScale) / 256.0);
-            int iHeight1 = (int)Math.Ceiling((iTemp2 + iHeight * fScale1 / fScale) / 256.0);
-            int iTemp3 = (int)(iWidth * fScale1 / fScale);
-            int iTemp4 = (int)(iHeight * fScale1 / fScale);
+            int iWith = (int)Math.Ceiling((iOffsetX + iWidth * fScale1 / fScale) / 256.0);
+            int iHeight1 = (int)Math.Ceiling((iOffsetY + iHeight * fScale1 / fScale) / 256.0);
+            int iLevelWidth = (int)(iWidth * fScale1 / fScale);
+            int iLevelHeight = (int)(iHeight * fScale1 / fScale);
 
             //拼接大图            
             Bitmap mapTemp = new Bitmap(iWith * 256, iHeight1 * 256);
@@ -1156,9 +1156,9 @@ namespace QuavaRio
                     Image imgTile = GetTileImage(iLevel, i + m, j + n);
                     Bitmap bmpThumbnailPiece = new Bitmap(imgTile);
                     //截取矩形区域
-                    Rectangle fromR = new Rectangle(m * 256, n * 256, 256, 256);
-                    Rectangle destR = new Rectangle(0, 0, 256, 256);
-                    g.DrawImage(bmpThumbnailPiece, fromR, destR, GraphicsUnit.Pixel);
+                    Rectangle destR = new Rectangle(m * 256, n * 256, 256, 256);
+                    Rectangle fromR = new Rectangle(0, 0, 256, 256);
+                    g.DrawImage(bmpThumbnailPiece, destR, fromR, GraphicsUnit.Pixel);
                     bmpThumbnailPiece.Dispose();
                     imgTile.Dispose();
 
@@ -1167,9 +1167,9 @@ namespace QuavaRio
             g.Dispose();
 
             //根据ROI范围截取图片
-            Bitmap retBmp = new Bitmap((int)(iTemp3), (int)(iTemp4));
-            Rectangle ROI = new Rectangle(iTemp1, iTemp2, iTemp3, iTemp4);
-            Rectangle Picture = new Rectangle(0, 0, iTemp3, iTemp4);
+            Bitmap retBmp = new Bitmap(iLevelWidth, iLevelHeight);
+            Rectangle ROI = new Rectangle(iOffsetX, iOffsetY, iLevelWidth, iLevelHeight);
+            Rectangle Picture = new Rectangle(0, 0, iLevelWidth, iLevelHeight);
             Graphics g2 = Graphics.FromImage(retBmp);
             g2.DrawImage(mapTemp, Picture, ROI, GraphicsUnit.Pixel);
             mapTemp.Dispose();
@@ -1178,7 +1178,7 @@ namespace QuavaRio
             Graphics g3 = Graphics.FromImage(outImage);
             g3.InterpolationMode = InterpolationMode.Default;
             g3.SmoothingMode = SmoothingMode.AntiAlias;
-            g3.DrawImage(retBmp, new Rectangle(0, 0, iWidth, iHeight), new Rectangle(0, 0, iTemp3, iTemp4), GraphicsUnit.Pixel);
+            g3.DrawImage(retBmp, new Rectangle(0, 0, iWidth, iHeight), new Rectangle(0, 0, iLevelWidth, iLevelHeight), GraphicsUnit.Pixel);
             retBmp.Dispose();
             g3.Dispose();
 
@@ -1217,7 +1217,7 @@ namespace QuavaRio
         {
             string strId = Guid.NewGuid().ToString("N");
             FileSectionInfo fileSectionInfo = new FileSectionInfo();
-            fileSectionInfo.strSectionName = "Mark_" + strId.ToString();
+            fileSectionInfo.strSectionName = "Mark_" + strId;
             fileSectionInfo.dicSectionInfo = new Dictionary<string, string>();
             fileSectionInfo.dicSectionInfo.Add("MarkName", strName);
             fileSectionInfo.dicSectionInfo.Add("MarkShape", strShape);
@@ -1234,7 +1234,7 @@ namespace QuavaRio
         /// </summary>
         public int DeleteMarkInfo(string strMarkId)
         {
-            string strSectionName = "Mark_" + strMarkId.ToString();
+            string strSectionName = "Mark_" + strMarkId;
             dicAdditionalInfo.Remove(strSectionName);
             WriteAdditionalInfo();
             return 0;
@@ -1246,7 +1246,7 @@ namespace QuavaRio
         /// </summary>
         public int ModifyMarkInfo(string strMarkId, string strName, string strShape, string strDescription, string strMarkInfo)
         {
-            string strSectionName = "Mark_" + strMarkId.ToString();
+            string strSectionName = "Mark_" + strMarkId;
             FileSectionInfo fileSectionInfo = new FileSectionInfo();
             fileSectionInfo.strSectionName = strSectionName;
             fileSectionInfo.dicSectionInfo = new Dictionary<string, string>();
@@ -1289,7 +1289,7 @@ namespace QuavaRio
         {
             string strId = Guid.NewGuid().ToString("N");
             FileSectionInfo fileSectionInfo = new FileSectionInfo();
-            fileSectionInfo.strSectionName = "Common_" + strId.ToString();
+            fileSectionInfo.strSectionName = "Common_" + strId;
             fileSectionInfo.dicSectionInfo = new Dictionary<string, string>();
             fileSectionInfo.dicSectionInfo.Add("CommonName", strCommonName);
             fileSectionInfo.dicSectionInfo.Add("DataType", strDataType);
@@ -1301,7 +1301,7 @@ namespace QuavaRio
 
         public int DeleteCommonInfo(string strCommonId)
         {
-            string strSectionName = "Common_" + strCommonId.ToString();
+            string strSectionName = "Common_" + strCommonId;
             dicAdditionalInfo.Remove(strSectionName);
             WriteAdditionalInfo();
             return 0;
@@ -1312,7 +1312,7 @@ namespace QuavaRio
         /// </summary>
         public int ModifyCommonInfo(string strCommonId, string strCommonName, string strDataType, string strDataValue)
         {
-            string strSectionName = "Common_" + strCommonId.ToString();
+            string strSectionName = "Common_" + strCommonId;
             FileSectionInfo fileSectionInfo = new FileSectionInfo();
             fileSectionInfo.strSectionName = strSectionName;
             fileSectionInfo.dicSectionInfo = new Dictionary<string, string>();
@@ -1445,12 +1445,12 @@ namespace QuavaRio
                 bw.Flush();
 
                 //6、写入切片文件结束信息，版本号存储的结束位置
-                long lTemp = fsSlice.Position;
+                long lVersionPosition = fsSlice.Position;
 
-                // lTemp is the position of the version string. It becomes the final 8 bytes of the
-                // file, which every open reads first.
+                // The version string's position becomes the final 8 bytes of the file, which every
+                // open reads first.
                 SaveString(bw, strVersion);
-                bw.Write(lTemp);
+                bw.Write(lVersionPosition);
 
                 bw.Flush();
                 // The new block can be shorter than the old one, for example after a delete.
@@ -1468,8 +1468,8 @@ namespace QuavaRio
         /// </summary>
         private void SaveString(BinaryWriter bw, string strSaved)
         {
-            byte[] str01 = System.Text.Encoding.Unicode.GetBytes(strSaved);
-            byte[] str03 = System.BitConverter.GetBytes(strSaved.Length);
+            byte[] btText = System.Text.Encoding.Unicode.GetBytes(strSaved);
+            byte[] btLength = System.BitConverter.GetBytes(strSaved.Length);
             if (strSaved.Length < 255)
             {
                 bw.Write((byte)strSaved.Length);
@@ -1477,17 +1477,17 @@ namespace QuavaRio
             else if (strSaved.Length >= 255 && strSaved.Length < 65534)
             {
                 bw.Write((byte)0xFF);
-                bw.Write(str03[0]);
-                bw.Write(str03[1]);
+                bw.Write(btLength[0]);
+                bw.Write(btLength[1]);
             }
             else
             {
                 bw.Write((byte)0xFF);
                 bw.Write((byte)0xFF);
                 bw.Write((byte)0xFF);
-                bw.Write(str03);
+                bw.Write(btLength);
             }
-            bw.Write(str01);
+            bw.Write(btText);
             bw.Flush();
         }
 
@@ -1501,7 +1501,7 @@ namespace QuavaRio
             {
                 throw new InvalidDataException("String length exceeds the slide file.");
             }
-            return new string(br.ReadChars(length)); ;
+            return new string(br.ReadChars(length));
         }
 
         private void CheckDataRange(long lStart, int iLength)
@@ -1536,8 +1536,7 @@ namespace QuavaRio
                 }
                 else if (temp[0] == 0xFF && temp[1] == 0xFF)
                 {
-                    int i = (int)BitConverter.ToUInt32(br.ReadBytes(4), 0);
-                    return i;
+                    return (int)BitConverter.ToUInt32(br.ReadBytes(4), 0);
                 }
                 else
                 {
