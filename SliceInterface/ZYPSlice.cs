@@ -121,10 +121,10 @@ namespace SliceInterface
                 Rectangle rect = ZYSlide.GetThumbnailROI();
 
                 // The ROI here is in thumbnail pixels.
-                iROITopLeftX = int.Parse(rect.Left.ToString());
-                iROITopLeftY = int.Parse(rect.Top.ToString());
-                iROIWidth = int.Parse(rect.Width.ToString());
-                iROIHeight = int.Parse(rect.Height.ToString());
+                iROITopLeftX = rect.Left;
+                iROITopLeftY = rect.Top;
+                iROIWidth = rect.Width;
+                iROIHeight = rect.Height;
 
 
                 // Each thumbnail pixel is scaled to 512 full-resolution pixels before taking log2.
@@ -134,8 +134,8 @@ namespace SliceInterface
                 int iHeight = iROIHeight * 256 * 2;
                 // A width or height of zero gives Log(0) = -Infinity, and the cast to int is then
                 // unspecified.
-                int iLevelWidth = (int)Math.Ceiling(Math.Log((double)iWidth, 2.0f));
-                int iLevelHeight = (int)Math.Ceiling(Math.Log((double)iHeight, 2.0f));
+                int iLevelWidth = (int)Math.Ceiling(Math.Log(iWidth, 2.0f));
+                int iLevelHeight = (int)Math.Ceiling(Math.Log(iHeight, 2.0f));
                 iMaxLevel = iLevelHeight > iLevelWidth ? iLevelHeight : iLevelWidth;
                 
                 dSizePerPixel = ZYSlide.dMicronPixel();
@@ -247,7 +247,7 @@ namespace SliceInterface
             iBigROIY = (int)(iBigROIY / Math.Pow(2, iLevel - 1));
             iX = iBigROIX + iX;
             iY = iBigROIY + iY;
-            MemoryStream msTile = new MemoryStream();
+            MemoryStream msTile;
             if (listFluorescentInfo.Count != 0)
             {
                 List<Mat> listTileMat = new List<Mat>();
@@ -334,11 +334,9 @@ namespace SliceInterface
             g.Dispose();
             Bitmap bitmap2 = new Bitmap(256,256); ;
             Graphics g2 = Graphics.FromImage(bitmap2);
-            Rectangle destRect2 = new Rectangle(0,0, imgsize, imgsize);
-            Rectangle rootRect2 = new Rectangle(0, 0, 256, 256);
-            // The two rectangle names are swapped relative to their roles: the whole canvas is
-            // drawn into a 256x256 target.
-            g2.DrawImage(bmap, rootRect2, destRect2, GraphicsUnit.Pixel);
+            Rectangle rootRect2 = new Rectangle(0,0, imgsize, imgsize);
+            Rectangle destRect2 = new Rectangle(0, 0, 256, 256);
+            g2.DrawImage(bmap, destRect2, rootRect2, GraphicsUnit.Pixel);
             bmap.Dispose();
             g2.Dispose();
             MemoryStream msTemp = new MemoryStream();
@@ -377,9 +375,9 @@ namespace SliceInterface
             g.Dispose();
             Bitmap bitmap2 = new Bitmap(256, 256); ;
             Graphics g2 = Graphics.FromImage(bitmap2);
-            Rectangle destRect2 = new Rectangle(0, 0, imgsize, imgsize);
-            Rectangle rootRect2 = new Rectangle(0, 0, 256, 256);
-            g2.DrawImage(bmap, rootRect2, destRect2, GraphicsUnit.Pixel);
+            Rectangle rootRect2 = new Rectangle(0, 0, imgsize, imgsize);
+            Rectangle destRect2 = new Rectangle(0, 0, 256, 256);
+            g2.DrawImage(bmap, destRect2, rootRect2, GraphicsUnit.Pixel);
             bmap.Dispose();
             g2.Dispose();
             MemoryStream msTemp = new MemoryStream();
@@ -485,7 +483,7 @@ namespace SliceInterface
 
                 #region 灰度化并保存
                 Mat matGray = new Mat();
-                MemoryStream ms = new MemoryStream();
+                MemoryStream ms;
                 if (bGrayscale)
                 {
                     Cv2.CvtColor(image, matGray, ColorConversionCodes.BGR2GRAY);
@@ -566,8 +564,7 @@ namespace SliceInterface
         public override System.Drawing.Image GetThumbnailROI(int iType)
         {
             System.Drawing.Image outImg = null;
-            MemoryStream msThumbnail = new MemoryStream();
-            msThumbnail = ZYSlide.GetThumbnail();
+            MemoryStream msThumbnail = ZYSlide.GetThumbnail();
             System.Drawing.Image image = System.Drawing.Image.FromStream(msThumbnail);
             if (iType == 1)
             {
@@ -578,14 +575,14 @@ namespace SliceInterface
                 // The ROI is recomputed from the thumbnail's non-white area, not read from the
                 // stored fields.
                 GetROIMap((Bitmap)image, out int iROITopleftX, out int iROITopleftY, out int iROIWidth, out int iROIHeight, 2);
-                Bitmap sulpattern = new Bitmap(iROIWidth, iROIHeight);
+                Bitmap bmpROI = new Bitmap(iROIWidth, iROIHeight);
                 Rectangle srcRect = new Rectangle(iROITopleftX, iROITopleftY, iROIWidth, iROIHeight);    // 图像上的选择区
                 Rectangle destRect = new Rectangle(0, 0, iROIWidth, iROIHeight);   // 选择区在图层上的位置（默认图片左上角是（0，0）
-                Graphics g = Graphics.FromImage(sulpattern);
+                Graphics g = Graphics.FromImage(bmpROI);
                 g.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
                 g.Dispose();
                 image.Dispose();
-                outImg = sulpattern;
+                outImg = bmpROI;
             }
             return outImg;
         }
@@ -739,7 +736,6 @@ namespace SliceInterface
         /// <returns></returns>
         public Mat GetFluorescentTable(FluorescenceInfo fluorescenceInfo)
         {
-            Mat colorTable = new Mat(1, 256, MatType.CV_8UC3);
             byte[] data = new byte[768];
             // Equal min and max make this zero, so the unit colours become Infinity or NaN and the
             // byte casts are undefined.
@@ -775,9 +771,7 @@ namespace SliceInterface
                     data[n * 3 + 2] = (byte)fluorescenceInfo.iRed;
                 }
             }
-            // This replaces the Mat created at the top.
-            colorTable = Mat.FromPixelData(1, 256, MatType.CV_8UC3, data);
-            return colorTable;
+            return Mat.FromPixelData(1, 256, MatType.CV_8UC3, data);
         }
 
         /// <summary>
