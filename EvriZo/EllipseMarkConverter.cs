@@ -69,12 +69,12 @@ namespace EvriZo
             double dInterUpValue = 1 / Math.Pow(2, iInterfaceLevel - 1);
 
             //切片像素点偏移量px
-            double dOffsetPointX = (zsSlide).iROITopLeftX * dInterUpValue;
+            double dOffsetPointX = zsSlide.iROITopLeftX * dInterUpValue;
             // The fractional part of the scaled tile index, times 256, is the pixel offset inside
             // the first tile. For example, iROITopLeftX = 5 at level 2 gives 2.5, so the offset is
             // 128 px.
             dOffsetPointX = (dOffsetPointX - (int)dOffsetPointX) * 256;
-            double dOffsetPointY = (zsSlide).iROITopLeftY * dInterUpValue;
+            double dOffsetPointY = zsSlide.iROITopLeftY * dInterUpValue;
             dOffsetPointY = (dOffsetPointY - (int)dOffsetPointY) * 256;
 
             //椭圆打码四个点
@@ -110,36 +110,36 @@ namespace EvriZo
 
             // These are the actual mark corners, which may form a rotated rectangle, as opposed to
             // the axis-aligned bounding corners above.
-            Point pResllLeftTop = new Point()
+            Point pRealLeftTop = new Point()
             {
                 X = pRatioLeftTop.X * sizeSlide.Width * dInterUpValue + dOffsetPointX - dAbsLeft,
                 Y = pRatioLeftTop.Y * sizeSlide.Height * dInterUpValue + dOffsetPointY - dAbsTop
             };
 
-            Point pResllRightTop = new Point()
+            Point pRealRightTop = new Point()
             {
                 X = pRatioRightTop.X * sizeSlide.Width * dInterUpValue + dOffsetPointX - dAbsLeft,
                 Y = pRatioRightTop.Y * sizeSlide.Height * dInterUpValue + dOffsetPointY - dAbsTop
             };
 
-            Point pResllLeftBottom = new Point()
+            Point pRealLeftBottom = new Point()
             {
                 X = pRatioLeftBottom.X * sizeSlide.Width * dInterUpValue + dOffsetPointX - dAbsLeft,
                 Y = pRatioLeftBottom.Y * sizeSlide.Height * dInterUpValue + dOffsetPointY - dAbsTop
             };
-            Point pResllRightBottom = new Point()
+            Point pRealRightBottom = new Point()
             {
                 X = pRatioRightBottom.X * sizeSlide.Width * dInterUpValue + dOffsetPointX - dAbsLeft,
                 Y = pRatioRightBottom.Y * sizeSlide.Height * dInterUpValue + dOffsetPointY - dAbsTop
             };
-            Point pResllCenter = new Point()
+            Point pRealCenter = new Point()
             {
                 X = pRatioCenter.X * sizeSlide.Width * dInterUpValue + dOffsetPointX - dAbsLeft,
                 Y = pRatioCenter.Y * sizeSlide.Height * dInterUpValue + dOffsetPointY - dAbsTop
             };
 
             //椭圆打码四个点
-            List<Point> loPoints = new List<Point>() { pLeftTop, pRightTop, pLeftBottom, pRightBottom, pResllLeftTop, pResllRightTop, pResllLeftBottom, pResllRightBottom, pResllCenter };
+            List<Point> loPoints = new List<Point>() { pLeftTop, pRightTop, pLeftBottom, pRightBottom, pRealLeftTop, pRealRightTop, pRealLeftBottom, pRealRightBottom, pRealCenter };
 
             //根据导出时设置角度修正绝对像素值
             List<Point> loPointsAngle = new List<Point>();
@@ -369,7 +369,7 @@ namespace EvriZo
                                     {
                                         // The division is integer division, so progress moves in
                                         // whole percent steps. For example, 123 of 1000 shows 12.
-                                        float fProgress = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
+                                        float fProgress = iIndex * 100 / iTotalCount;
                                         lState.Content = fProgress.ToString() + "%";
                                         pbProgress.Value = fProgress;
                                     }
@@ -580,7 +580,7 @@ namespace EvriZo
                                     }
                                     else if (iIndex % iDelta == 0)
                                     {
-                                        float fProgress = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
+                                        float fProgress = iIndex * 100 / iTotalCount;
                                         lState.Content = fProgress.ToString() + "%";
                                         pbProgress.Value = fProgress;
                                     }
@@ -832,7 +832,7 @@ namespace EvriZo
                                 }
                                 else if (iNumber % iDelta == 0)
                                 {
-                                    float fProgress = float.Parse((iNumber * 100 / iTotalCount).ToString("0.00"));
+                                    float fProgress = iNumber * 100 / iTotalCount;
                                     lState.Content = fProgress.ToString() + "%";
                                     pbProgress.Value = fProgress;
                                 }
@@ -880,7 +880,7 @@ namespace EvriZo
         {
             // The white mask matches the 256x256 tile size. Each tile gets its own mask, so only
             // the part of the ellipse that overlaps this tile is drawn.
-            Mat matEillpegb = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
+            Mat matEllipseMask = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
 
             // The center is shifted from region pixels to this tile's pixels. For example, a
             // center at (600, 300) on the tile whose origin is (512, 256) is drawn at (88, 44),
@@ -891,12 +891,12 @@ namespace EvriZo
             // long axis on y, and the angle passed in is chosen to match that orientation.
             OpenCvSharp.Size sEllipse = new OpenCvSharp.Size(dEllipseMinorAxis / 2, dEllipseLongAxis / 2);  //椭圆大小   
             // A thickness of -1 fills the ellipse, making the whole interior black in the mask.
-            Cv2.Ellipse(matEillpegb, pCenter, sEllipse, iRelativeAngle, 0, 360, Scalar.Black, -1);   //黑圈黑色打马赛克
+            Cv2.Ellipse(matEllipseMask, pCenter, sEllipse, iRelativeAngle, 0, 360, Scalar.Black, -1);   //黑圈黑色打马赛克
 
             // OpenCV's Mat addition saturates at 255. Wherever the mask is white, the sum becomes
             // white; wherever the mask is black (0), the tile pixel passes through unchanged. So
             // only the area inside the ellipse survives.
-            Mat result = matImageToMat + matEillpegb;
+            Mat result = matImageToMat + matEllipseMask;
 
             return result;
         }
@@ -914,14 +914,14 @@ namespace EvriZo
         /// <returns></returns>
         private Mat GetEllipseMatDicom(int iRelativeAngle, double dEllipseLongAxis, double dEllipseMinorAxis, Point pCenterPoint, int iCol, int iRow, Mat matImageToMat)
         {
-            Mat matEillpegb = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
+            Mat matEllipseMask = new Mat(256, 256, matImageToMat.Type(), Scalar.White);//全白图像用来抠图画椭圆
 
             OpenCvSharp.Point pCenter = new OpenCvSharp.Point(pCenterPoint.X - iCol, pCenterPoint.Y - iRow);//椭圆中心点
 
             OpenCvSharp.Size sEllipse = new OpenCvSharp.Size(dEllipseMinorAxis / 2, dEllipseLongAxis / 2);  //椭圆大小   
-            Cv2.Ellipse(matEillpegb, pCenter, sEllipse, iRelativeAngle, 0, 360, Scalar.Black, -1);   //黑圈黑色打马赛克
+            Cv2.Ellipse(matEllipseMask, pCenter, sEllipse, iRelativeAngle, 0, 360, Scalar.Black, -1);   //黑圈黑色打马赛克
 
-            Mat result = matImageToMat + matEillpegb;
+            Mat result = matImageToMat + matEllipseMask;
 
             return result;
         }

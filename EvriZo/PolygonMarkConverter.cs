@@ -32,18 +32,18 @@ namespace EvriZo
         /// </summary>
         private void GetBounding(int iInterfaceLevel, ref int iLeft, ref int iTop, ref int iRight, ref int iBottom)
         {
-            List<double> listPonitx = new List<double>();
+            List<double> listPointx = new List<double>();
             List<double> listPointy = new List<double>();
 
             foreach (Point pt in listRatioPoints)
             {
-                listPonitx.Add(pt.X);
+                listPointx.Add(pt.X);
                 listPointy.Add(pt.Y);
             }
 
-            double xMin = listPonitx.Min();
+            double xMin = listPointx.Min();
             double yMin = listPointy.Min();
-            double xMax = listPonitx.Max();
+            double xMax = listPointx.Max();
             double yMax = listPointy.Max();
 
             // Slide size in level-1 pixels: the ROI is counted in 256-pixel tiles.
@@ -95,49 +95,48 @@ namespace EvriZo
 
             // The first four entries are the bounding-box corners; GetPolygonMat skips them and
             // uses only the entries from index 4 onward as the polygon.
-            List<Point> listnewPoint = new List<Point>() { lt, rt, lb, rb };
+            List<Point> listPixelPoint = new List<Point>() { lt, rt, lb, rb };
 
             foreach (Point pt in listRatioPoints)
             {
                 Point ptnew = new Point();
                 ptnew.X = pt.X * szSlide.Width * ratio + tlx - dLeft;
                 ptnew.Y = pt.Y * szSlide.Height * ratio + tly - dTop;
-                listnewPoint.Add(ptnew);
+                listPixelPoint.Add(ptnew);
             }
 
             // DICOM tiles are not rotated, so the points stay unrotated to match them.
             if (strExportFormat == "dicom")
             {
-                listNewPoint = listnewPoint;
+                listNewPoint = listPixelPoint;
             }
             else
             {
                 // Rotates the points with the same quarter-turn as the tiles. For 90 degrees, (x,
                 // y) becomes (height - y, x).
-                int iTmp = iDefaultAngle / 90 % 4;
                 // The turned points replace those of an earlier call, as the other cases do.
                 listNewPoint = new List<Point>();
-                switch (iTmp)
+                switch (iDefaultAngle / 90 % 4)
                 {
                     case 0:
-                        listNewPoint = listnewPoint;
+                        listNewPoint = listPixelPoint;
                         break;
                     case 1:
-                        foreach (Point pt in listnewPoint)
+                        foreach (Point pt in listPixelPoint)
                         {
                             Point pNew = new Point(dHeight - pt.Y, pt.X);
                             listNewPoint.Add(pNew);
                         }
                         break;
                     case 2:
-                        foreach (Point pt in listnewPoint)
+                        foreach (Point pt in listPixelPoint)
                         {
                             Point pNew = new Point(dWidth - pt.X, dHeight - pt.Y);
                             listNewPoint.Add(pNew);
                         }
                         break;
                     case 3:
-                        foreach (Point pt in listnewPoint)
+                        foreach (Point pt in listPixelPoint)
                         {
                             Point pNew = new Point(pt.Y, dWidth - pt.X);
                             listNewPoint.Add(pNew);
@@ -288,9 +287,9 @@ namespace EvriZo
                                         {
                                             // Integer division happens first, so the percentage is
                                             // always a whole number, e.g. 37 of 250 gives 14.
-                                            float fTmp = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
-                                            lState.Content = fTmp.ToString() + "%";
-                                            pbProgress.Value = fTmp;
+                                            float fPercent = iIndex * 100 / iTotalCount;
+                                            lState.Content = fPercent.ToString() + "%";
+                                            pbProgress.Value = fPercent;
                                         }
                                     }
                                 }));
@@ -322,8 +321,7 @@ namespace EvriZo
             int iRow = 0;
             // Unlike GetBounding, this has no % 4, so angles of 360 or more fall to default and
             // every tile goes to (0, 0).
-            int iTmp = iDefaultAngle / 90;
-            switch (iTmp)
+            switch (iDefaultAngle / 90)
             {
                 case 0:
                     iCol = (iX - iLeft) * 256;
@@ -345,22 +343,22 @@ namespace EvriZo
                     break;
             }
 
-            var imgMat = new Bitmap(imgTile);
-            Mat matImageToMat = new Mat(imgMat.Width, imgMat.Height, MatType.CV_8UC3);
-            BitmapConverter.ToMat(imgMat, matImageToMat);
+            var bmpTile = new Bitmap(imgTile);
+            Mat matImageToMat = new Mat(bmpTile.Width, bmpTile.Height, MatType.CV_8UC3);
+            BitmapConverter.ToMat(bmpTile, matImageToMat);
 
             Mat matDrawing = GetPolygonMat(listNewPoint, iCol, iRow, matImageToMat);
-            // The bytes are JPEG even though the variable is named png; WriteRawTile stores them
-            // as they are, so the file's compression setup must be JPEG.
-            var png = matDrawing.ToBytes(".jpeg");
-            imgMat.Dispose();
+            // The bytes are JPEG; WriteRawTile stores them as they are, so the file's compression
+            // setup must be JPEG.
+            var btTile = matDrawing.ToBytes(".jpeg");
+            bmpTile.Dispose();
             matImageToMat.Dispose();
             matDrawing.Dispose();
 
             // ComputeTile takes pixel coordinates, so iCol and iRow must be multiples of 256
             // matching the tile size set up in the TIFF.
-            int jpeg_Raw = tTiff.ComputeTile(iCol, iRow, 0, 0);
-            tTiff.WriteRawTile(jpeg_Raw, png, png.Length);
+            int iTileNum = tTiff.ComputeTile(iCol, iRow, 0, 0);
+            tTiff.WriteRawTile(iTileNum, btTile, btTile.Length);
         }
 
         /// <summary>
@@ -467,9 +465,9 @@ namespace EvriZo
                                     {
                                         if (iIndex % iDelta == 0)
                                         {
-                                            float fTmp = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
-                                            lState.Content = fTmp.ToString() + "%";
-                                            pbProgress.Value = fTmp;
+                                            float fPercent = iIndex * 100 / iTotalCount;
+                                            lState.Content = fPercent.ToString() + "%";
+                                            pbProgress.Value = fPercent;
                                         }
                                     }
                                 }));
@@ -498,8 +496,7 @@ namespace EvriZo
         {
             int iCol = 0;
             int iRow = 0;
-            int iTmp = iDefaultAngle / 90;
-            switch (iTmp)
+            switch (iDefaultAngle / 90)
             {
                 case 0:
                     iCol = (iX - iLeft) * 256;
@@ -521,18 +518,18 @@ namespace EvriZo
                     break;
             }
 
-            var imgMat = new Bitmap(imgTile);
-            Mat matImageToMat = new Mat(imgMat.Width, imgMat.Height, MatType.CV_8UC3);
-            BitmapConverter.ToMat(imgMat, matImageToMat);
+            var bmpTile = new Bitmap(imgTile);
+            Mat matImageToMat = new Mat(bmpTile.Width, bmpTile.Height, MatType.CV_8UC3);
+            BitmapConverter.ToMat(bmpTile, matImageToMat);
 
             Mat matDrawing = GetPolygonMat(listNewPoint, iCol, iRow, matImageToMat);
-            var png = matDrawing.ToBytes(".jpeg");
-            imgMat.Dispose();
+            var btTile = matDrawing.ToBytes(".jpeg");
+            bmpTile.Dispose();
             matImageToMat.Dispose();
             matDrawing.Dispose();
 
-            int jpeg_Raw = tTiff.ComputeTile(iCol, iRow, 0, 0);
-            tTiff.WriteRawTile(jpeg_Raw, png, png.Length);
+            int iTileNum = tTiff.ComputeTile(iCol, iRow, 0, 0);
+            tTiff.WriteRawTile(iTileNum, btTile, btTile.Length);
         }
 
         /// <summary>
@@ -645,19 +642,19 @@ namespace EvriZo
 
                             using (Image imgTile = zsSlide.GetTileImageForExport(iInterfaceLevel, 0, iX, iY))
                             {
-                                var imgMat = new Bitmap(imgTile);
-                                Mat matImageToMat = new Mat(imgMat.Width, imgMat.Height, MatType.CV_8UC3);
-                                BitmapConverter.ToMat(imgMat, matImageToMat);
+                                var bmpTile = new Bitmap(imgTile);
+                                Mat matImageToMat = new Mat(bmpTile.Width, bmpTile.Height, MatType.CV_8UC3);
+                                BitmapConverter.ToMat(bmpTile, matImageToMat);
 
                                 // The tile offset is not rotated, which matches the unrotated
                                 // tiles.
                                 Mat matDrawing = GetPolygonMat(listNewPoint, (iX - iLeft) * 256, (iY - iTop) * 256, matImageToMat);
-                                var png = matDrawing.ToBytes(".jpeg");
-                                imgMat.Dispose();
+                                var btTile = matDrawing.ToBytes(".jpeg");
+                                bmpTile.Dispose();
                                 matImageToMat.Dispose();
                                 matDrawing.Dispose();
 
-                                MemoryByteBuffer buffer = new MemoryByteBuffer(png);
+                                MemoryByteBuffer buffer = new MemoryByteBuffer(btTile);
                                 pixelData.Fragments.Add(buffer);
                             }
 
@@ -675,9 +672,9 @@ namespace EvriZo
                                 {
                                     if (iNumber % iDelta == 0)
                                     {
-                                        float fTmp = float.Parse((iNumber * 100 / iTotalCount).ToString("0.00"));
-                                        lState.Content = fTmp.ToString() + "%";
-                                        pbProgress.Value = fTmp;
+                                        float fPercent = iNumber * 100 / iTotalCount;
+                                        lState.Content = fPercent.ToString() + "%";
+                                        pbProgress.Value = fPercent;
                                     }
                                 }
                             }));

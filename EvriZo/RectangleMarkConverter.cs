@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using EvriZo;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using Image = System.Drawing.Image;
@@ -145,25 +144,19 @@ namespace EvriZo
                     case 1:
                         foreach (Point pFormer in pDataTempList)
                         {
-                            Point pEnd;
-                            pEnd = new Point(dCropHeight - pFormer.Y, pFormer.X);
-                            pDataList.Add(pEnd);
+                            pDataList.Add(new Point(dCropHeight - pFormer.Y, pFormer.X));
                         }
                         break;
                     case 2:
                         foreach (Point pFormer in pDataTempList)
                         {
-                            Point pEnd;
-                            pEnd = new Point(dCropWidth - pFormer.X, dCropHeight - pFormer.Y);
-                            pDataList.Add(pEnd);
+                            pDataList.Add(new Point(dCropWidth - pFormer.X, dCropHeight - pFormer.Y));
                         }
                         break;
                     case 3:
                         foreach (Point pFormer in pDataTempList)
                         {
-                            Point pEnd;
-                            pEnd = new Point(pFormer.Y, dCropWidth - pFormer.X);
-                            pDataList.Add(pEnd);
+                            pDataList.Add(new Point(pFormer.Y, dCropWidth - pFormer.X));
                         }
                         break;
                 }
@@ -333,7 +326,7 @@ namespace EvriZo
                                         {
                                             // This is integer division, so the percent is always
                                             // whole. For example, 40 * 100 / 1000 gives 4.
-                                            float fPercent = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
+                                            float fPercent = iIndex * 100 / iTotalCount;
                                             lState.Content = fPercent.ToString() + '%';
                                             pbProgress.Value = fPercent;
                                         }
@@ -393,13 +386,12 @@ namespace EvriZo
                     break;
             }
             Bitmap imgTileSave = new Bitmap(imgTile);
-            Mat imgMat = new Mat(imgTileSave.Width, imgTileSave.Height, MatType.CV_8UC3);
-            imgMat = BitmapConverter.ToMat(imgTileSave);
+            Mat imgMat = BitmapConverter.ToMat(imgTileSave);
             // Border type 0 blanks everything outside the mark. The corners are passed in
             // perimeter order (LT, RT, RB, LB), so the filled polygon does not cross itself.
             if (iMarkBorderType == 0)
             {
-                imgMat = GetRanctangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, iUpLeftX, iUpLeftY, imgMat);
+                imgMat = GetRectangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, iUpLeftX, iUpLeftY, imgMat);
             }
             // The bytes are already JPEG, so WriteRawTile stores them as they are. This needs the
             // file to be set up for JPEG tiles.
@@ -538,7 +530,7 @@ namespace EvriZo
                                     {
                                         if (iIndex % iDelta == 0)
                                         {
-                                            float fPercent = float.Parse((iIndex * 100 / iTotalCount).ToString("0.00"));
+                                            float fPercent = iIndex * 100 / iTotalCount;
                                             lState.Content = fPercent.ToString() + '%';
                                             pbProgress.Value = fPercent;
                                         }
@@ -595,11 +587,10 @@ namespace EvriZo
                     break;
             }
             Bitmap imgTileSave = new Bitmap(imgTile);
-            Mat imgMat = new Mat(imgTileSave.Width, imgTileSave.Height, MatType.CV_8UC3);
-            imgMat = BitmapConverter.ToMat(imgTileSave);
+            Mat imgMat = BitmapConverter.ToMat(imgTileSave);
             if (iMarkBorderType == 0)
             {
-                imgMat = GetRanctangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, iUpLeftX, iUpLeftY, imgMat);
+                imgMat = GetRectangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, iUpLeftX, iUpLeftY, imgMat);
             }
             byte[] bytesTile = imgMat.ToBytes(".jpeg");
             imgTileSave.Dispose();
@@ -735,13 +726,12 @@ namespace EvriZo
                             using (Image imgTile = zsSlide.GetTileImageForExport(iInterfaceLevel, 0, j, i))
                             {
                                 Bitmap imgTileSave = new Bitmap(imgTile);
-                                Mat imgMat = new Mat(imgTileSave.Width, imgTileSave.Height, MatType.CV_8UC3);
-                                imgMat = BitmapConverter.ToMat(imgTileSave);
+                                Mat imgMat = BitmapConverter.ToMat(imgTileSave);
                                 if (iMarkBorderType == 0)
                                 {
                                     // Without rotation, the tile origin in crop pixels is just its
                                     // offset from the top-left tile times 256.
-                                    imgMat = GetRanctangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, (j - iLeft) * 256, (i - iTop) * 256, imgMat);
+                                    imgMat = GetRectangleMat(pPixelLeftTop, pPixelRightTop, pPixelRightBottom, pPixelLeftBottom, (j - iLeft) * 256, (i - iTop) * 256, imgMat);
                                 }
                                 MemoryByteBuffer dicomByte = new MemoryByteBuffer(imgMat.ToBytes(".jpeg"));
                                 imgTileSave.Dispose();
@@ -764,7 +754,7 @@ namespace EvriZo
                                 {
                                     if (iNumber % iDelta == 0)
                                     {
-                                        float fPercent = float.Parse((iNumber * 100 / iTotalCount).ToString("0.00"));
+                                        float fPercent = iNumber * 100 / iTotalCount;
                                         lState.Content = fPercent.ToString() + '%';
                                         pbProgress.Value = fPercent;
                                     }
@@ -800,10 +790,9 @@ namespace EvriZo
         /// polygon filled black, and the addition saturates, so outside pixels become white and
         /// inside pixels keep their value. The polygon is shifted by the tile's pixel origin, and
         /// points that fall off the tile are clipped by the drawing. The mask assumes 256 x 256
-        /// tiles and takes the tile's channels. The parameter names do not match the order callers
-        /// pass, and the points are used in the order given.
+        /// tiles and takes the tile's channels. The points are used in the order given.
         /// </summary>
-        Mat GetRanctangleMat(Point pPixelLeftTop, Point pPixelRightTop, Point pPixelLeftBottom, Point pPixelRightBottom, int iCol, int iRow, Mat matImageToMat)
+        Mat GetRectangleMat(Point pPixelLeftTop, Point pPixelRightTop, Point pPixelRightBottom, Point pPixelLeftBottom, int iCol, int iRow, Mat matImageToMat)
         {
             Mat rectDraw = new Mat(256, 256, matImageToMat.Type(), Scalar.White);
             List<List<OpenCvSharp.Point>> cnts = new List<List<OpenCvSharp.Point>>();
@@ -811,8 +800,8 @@ namespace EvriZo
 
             ptsPolygon.Add(new OpenCvSharp.Point(pPixelLeftTop.X - iCol, pPixelLeftTop.Y - iRow));
             ptsPolygon.Add(new OpenCvSharp.Point(pPixelRightTop.X - iCol, pPixelRightTop.Y - iRow));
-            ptsPolygon.Add(new OpenCvSharp.Point(pPixelLeftBottom.X - iCol, pPixelLeftBottom.Y - iRow));
             ptsPolygon.Add(new OpenCvSharp.Point(pPixelRightBottom.X - iCol, pPixelRightBottom.Y - iRow));
+            ptsPolygon.Add(new OpenCvSharp.Point(pPixelLeftBottom.X - iCol, pPixelLeftBottom.Y - iRow));
             cnts.Add(ptsPolygon);
 
             Cv2.DrawContours(rectDraw,  //图像
