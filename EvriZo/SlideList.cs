@@ -70,25 +70,25 @@ namespace EvriZo
             // Clearing first means a folder with no ".zyp" files, or a path that does not exist,
             // leaves an empty list with counts of zero.
             ClearSlideList();
-            List<string> listSliePath = GetSlideFileList(strFolderPath, ".zyp");
+            List<string> listSlidePath = GetSlideFileList(strFolderPath, ".zyp");
 
             // null means the folder does not exist, and GetSlideFileList has already told the
             // user. An empty list means the folder exists but holds no ".zyp" files, which gets
             // its own message here.
-            if (listSliePath == null)
+            if (listSlidePath == null)
             {
                 UpdateCount();
                 return false;
             }
 
-            if (listSliePath.Count == 0)
+            if (listSlidePath.Count == 0)
             {
                 MessageBox.Show(GlobalVariable.listCurrentLanguage[155] + "!");
                 UpdateCount();
                 return false;
             }
 
-            foreach (string strSlideItem in listSliePath)
+            foreach (string strSlideItem in listSlidePath)
             {
                 SlideConverter csiSlide = new SlideConverter();
                 csiSlide.strSlidePath = strSlideItem;
@@ -114,7 +114,7 @@ namespace EvriZo
                 // "9|".
                 int iPos = strMessage.LastIndexOf(".zyp");
                 string strSlidePath = strMessage.Substring(0, iPos + 4);
-                string[] strMarkInfo = strMessage.Substring(iPos + 4).Split(new char[] { '?' }, StringSplitOptions.RemoveEmptyEntries); ;
+                string[] strMarkInfo = strMessage.Substring(iPos + 4).Split(new char[] { '?' }, StringSplitOptions.RemoveEmptyEntries);
                 int iMarkCount = strMarkInfo.Length;
 
                 SliceInterface.ZYPSlice slice = new SliceInterface.ZYPSlice();
@@ -125,7 +125,7 @@ namespace EvriZo
                     return;
                 }
                 List<QuavaRio.MarkInfo> listInfoLayout = slice.GetMark();
-                JavaScriptSerializer jsjavaScriptSerializer = new JavaScriptSerializer();
+                JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 Mark layoutContent = null;
 
                 // Rows follow the order of the message entries, not the slide's mark order.
@@ -140,7 +140,7 @@ namespace EvriZo
                         if (strIdTypeName[0] == miItem.strId)
                         {
                             // The last argument is passed as 1.0f to DeserializeMarkInfo.
-                            layoutContent = Mark.DeserializeMarkInfo(miItem, jsjavaScriptSerializer, 1.0f);
+                            layoutContent = Mark.DeserializeMarkInfo(miItem, javaScriptSerializer, 1.0f);
                             SlideConverter csiSlide = new SlideConverter();
                             csiSlide.strType = miItem.strShape;
                             csiSlide.strSlidePath = strSlidePath;
@@ -304,42 +304,42 @@ namespace EvriZo
                 }
             };
 
-            TextBox Tb_SlideName = new TextBox();
-            Tb_SlideName.VerticalAlignment = VerticalAlignment.Center;
-            Tb_SlideName.TextAlignment = TextAlignment.Center;
-            Grid.SetColumn(Tb_SlideName, 1);
-            Tb_SlideName.Text = csiItem.strSlideName;
-            Tb_SlideName.ToolTip = csiItem.strSlideName;
-            Tb_SlideName.TextChanged += (sender, e) =>
+            TextBox tbSlideName = new TextBox();
+            tbSlideName.VerticalAlignment = VerticalAlignment.Center;
+            tbSlideName.TextAlignment = TextAlignment.Center;
+            Grid.SetColumn(tbSlideName, 1);
+            tbSlideName.Text = csiItem.strSlideName;
+            tbSlideName.ToolTip = csiItem.strSlideName;
+            tbSlideName.TextChanged += (sender, e) =>
             {
-                TextBox textBlock = sender as TextBox;
-                Grid gridParentItem = textBlock.Parent as Grid;
+                TextBox tbCurrent = sender as TextBox;
+                Grid gridParentItem = tbCurrent.Parent as Grid;
                 SlideConverter csiSlide = gridParentItem.DataContext as SlideConverter;
                 if (csiSlide != null)
                 {
                     // Editing the row name renames the export target directly on the
                     // SlideConverter.
-                    csiSlide.strSlideName = Tb_SlideName.Text;
+                    csiSlide.strSlideName = tbSlideName.Text;
                 }
             };
             
-            Label lableMarkType = null;
+            Label lMarkType = null;
             if (csiItem.strType != null)
             {
-                lableMarkType = new Label();
-                lableMarkType.Width = 45;
-                lableMarkType.SetValue(Grid.StyleProperty, rdDirectory["ListItem"]);
-                Grid.SetColumn(lableMarkType, 2);
+                lMarkType = new Label();
+                lMarkType.Width = 45;
+                lMarkType.SetValue(Grid.StyleProperty, rdDirectory["ListItem"]);
+                Grid.SetColumn(lMarkType, 2);
                 switch (csiItem.strType)
                 {
                     case "Rectangle":
-                        lableMarkType.Content = GlobalVariable.listCurrentLanguage[101];
+                        lMarkType.Content = GlobalVariable.listCurrentLanguage[101];
                         break;
                     case "Ellipse":
-                        lableMarkType.Content = GlobalVariable.listCurrentLanguage[102];
+                        lMarkType.Content = GlobalVariable.listCurrentLanguage[102];
                         break;
                     case "Polygon":
-                        lableMarkType.Content = GlobalVariable.listCurrentLanguage[105];
+                        lMarkType.Content = GlobalVariable.listCurrentLanguage[105];
                         break;
                     default:
                         break;
@@ -413,12 +413,12 @@ namespace EvriZo
             // clashing, and FindName on a row finds only that row's checkbox.
             NameScope.SetNameScope(gridListItem, new NameScope());
             gridListItem.RegisterName("cbRadio", cbRadio);
-            if (lableMarkType != null)
+            if (lMarkType != null)
             {
-                gridListItem.Children.Add(lableMarkType);
+                gridListItem.Children.Add(lMarkType);
             }
             gridListItem.Children.Add(cbRadio);
-            gridListItem.Children.Add(Tb_SlideName);
+            gridListItem.Children.Add(tbSlideName);
             gridListItem.Children.Add(cbExportZoom);
             gridListItem.Children.Add(cbPictureDpi);
             gridListItem.Children.Add(cbMarkBorder);
@@ -477,8 +477,8 @@ namespace EvriZo
             try
             {
                 DirectoryInfo theFolder = new DirectoryInfo(szCurFilePath);
-                FileInfo[] halFile = theFolder.GetFiles();
-                foreach (var i in halFile)
+                FileInfo[] arrFile = theFolder.GetFiles();
+                foreach (var i in arrFile)
                 {
                     string extension = System.IO.Path.GetExtension(i.Name);
                     // The extension must match exactly, case included, so a file ending ".ZYP" is
