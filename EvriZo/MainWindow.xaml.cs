@@ -322,7 +322,7 @@ namespace EvriZo
 			string strOldFolder = "";
 			if (tbExportFolderValue.Text != null)
 			{
-				strOldFolder = tbExportFolderValue.Text.ToString();
+				strOldFolder = tbExportFolderValue.Text;
 			}
 
 			System.Windows.Forms.FolderBrowserDialog chooseFolder = new System.Windows.Forms.FolderBrowserDialog();
