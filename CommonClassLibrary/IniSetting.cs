@@ -56,8 +56,7 @@ namespace CommonClassLibrary
                 return null;
 
             IniSetting iniSeting = new IniSetting(sFileName);
-            string stmp = iniSeting.getKeyValue(sSegmentName, sKeyName);
-            return stmp;
+            return iniSeting.getKeyValue(sSegmentName, sKeyName);
         }
 
         public int Length

@@ -622,8 +622,7 @@ namespace CommonClassLibrary
         private string ShapeInfoToString()
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string strCurrentShapeInfo = serializer.Serialize(this);
-            return strCurrentShapeInfo;
+            return serializer.Serialize(this);
         }
 
         //保存标记信息
@@ -638,8 +637,7 @@ namespace CommonClassLibrary
             fLineWidth = fLineWidth * fScreenRatio;
 
             //保存标记时的幻灯片倍数
-            float f = (float)(mMainMultiScaleImage.fTargetScale * (mMainMultiScaleImage.Source.sbcCurrentSlide.dMaxActualZoom)) * fScreenRatio;
-            fSlideZoomWhenAdd = f;
+            fSlideZoomWhenAdd = (float)(mMainMultiScaleImage.fTargetScale * mMainMultiScaleImage.Source.sbcCurrentSlide.dMaxActualZoom) * fScreenRatio;
             //保存标记时的幻灯片角度
             iSlideAngleWhenAdd = PublicMethods.GetElementActualAngle(mMainMultiScaleImage);
             //保存标记时的幻灯片翻转属性

@@ -349,8 +349,8 @@ namespace CommonClassLibrary
                     string path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
                     // Removing ".vshost" makes the restart target the application's own executable
                     // rather than a debugger host name.
-                    string assenblyName = AppDomain.CurrentDomain.SetupInformation.ApplicationName.Replace(".vshost", "");
-                    ProcessStartInfo startInfo = new ProcessStartInfo(path + assenblyName, commandline);
+                    string assemblyName = AppDomain.CurrentDomain.SetupInformation.ApplicationName.Replace(".vshost", "");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(path + assemblyName, commandline);
                     startInfo.UseShellExecute = true;
                     startInfo.Verb = "runas";
                     Process.Start(startInfo);

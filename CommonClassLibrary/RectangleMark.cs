@@ -228,7 +228,7 @@ namespace CommonClassLibrary
                     TextBox textBox = (TextBox)sender;
                     // Empty or unparsable text throws and is ignored, so the shape keeps its last
                     // size.
-                    float fWidthReal = Convert.ToSingle(textBox.Text.ToString());
+                    float fWidthReal = Convert.ToSingle(textBox.Text);
                     // The other side is taken from the last edited pixel size, so changing one box
                     // keeps the other's value.
                     EditToolEvent(fWidthReal, fMarkBoxNewPixelHeight * fWidthPerPixel);
@@ -265,7 +265,7 @@ namespace CommonClassLibrary
                 try
                 {
                     TextBox textBox = (TextBox)sender;
-                    float fHeightReal = Convert.ToSingle(textBox.Text.ToString());
+                    float fHeightReal = Convert.ToSingle(textBox.Text);
                     EditToolEvent(fMarkBoxNewPixelWidth * fWidthPerPixel, fHeightReal);
                 }
                 catch
@@ -334,8 +334,8 @@ namespace CommonClassLibrary
             try
             {
                 // 实际尺寸转换为切片尺寸
-                float fWidth = (float)fRealWidth / fWidthPerPixel;
-                float fHeight = (float)fRealHeight / fWidthPerPixel;
+                float fWidth = fRealWidth / fWidthPerPixel;
+                float fHeight = fRealHeight / fWidthPerPixel;
 
                 // The flip decides where the mark is drawn, not its size.
                 fMarkBoxNewPixelWidth = fWidth;
