@@ -326,7 +326,7 @@ namespace CommonClassLibrary
                 }
                 else
                 {
-                    DoubleAnimation daLineWIdth;
+                    DoubleAnimation daLineWidth;
 
                     // Growing uses a shorter ease-out of a sixth of the duration, so the line
                     // thins before the box has finished stretching; shrinking runs the full
@@ -335,40 +335,40 @@ namespace CommonClassLibrary
                     {
                         QuarticEase q = new QuarticEase();
                         q.EasingMode = EasingMode.EaseOut;
-                        daLineWIdth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime / 6))
+                        daLineWidth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime / 6))
                         {
                             EasingFunction = q,
                         };
-                        daLineWIdth.AccelerationRatio = 0.3;
+                        daLineWidth.AccelerationRatio = 0.3;
                     }
                     else
                     {
                         CubicEase bob = new CubicEase();
                         bob.EasingMode = EasingMode.EaseIn;
 
-                        daLineWIdth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime))
+                        daLineWidth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime))
                         {
                             EasingFunction = bob,
                         };
                     }
 
-                    LineShape.BeginAnimation(Shape.StrokeThicknessProperty, daLineWIdth, HandoffBehavior.Compose);
+                    LineShape.BeginAnimation(Shape.StrokeThicknessProperty, daLineWidth, HandoffBehavior.Compose);
                     // While animating, the head is recomputed each tick from the Viewbox's live
                     // animated width so it stays in step with the stretch; on completion the
                     // target width is used.
-                    daLineWIdth.CurrentTimeInvalidated += (object o, EventArgs e) =>
+                    daLineWidth.CurrentTimeInvalidated += (object o, EventArgs e) =>
                     {
                         UpdateArrow(LineShape.X1, LineShape.Y1, LineShape.X2, LineShape.Y2, (float)sRestoreSize.Width * 10 / (float)vbShapeBox.Width);
                     };
 
-                    daLineWIdth.Completed += (object o, EventArgs e) =>
+                    daLineWidth.Completed += (object o, EventArgs e) =>
                     {
                         UpdateArrow(LineShape.X1, LineShape.Y1, LineShape.X2, LineShape.Y2, (float)sRestoreSize.Width * 10 / (float)pNewSize.X);
                     };
 
                     // The same animation instance drives both shapes, so the line and the head
                     // change thickness together.
-                    pArrow.BeginAnimation(Shape.StrokeThicknessProperty, daLineWIdth);
+                    pArrow.BeginAnimation(Shape.StrokeThicknessProperty, daLineWidth);
                 }
             }
             catch(Exception eE)

@@ -377,16 +377,16 @@ namespace CommonClassLibrary
                     {
                         QuarticEase qE = new QuarticEase();
                         qE.EasingMode = EasingMode.EaseOut;
-                        DoubleAnimation dAnimaton = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime / 8)) { EasingFunction = qE };
-                        dAnimaton.AccelerationRatio = 0.3;
-                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, dAnimaton, HandoffBehavior.Compose);
+                        DoubleAnimation daLineWidth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime / 8)) { EasingFunction = qE };
+                        daLineWidth.AccelerationRatio = 0.3;
+                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, daLineWidth, HandoffBehavior.Compose);
                     }
                     else
                     {
                         CubicEase cEase = new CubicEase();
                         cEase.EasingMode = EasingMode.EaseIn;
-                        DoubleAnimation dAnimaton = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime)) { EasingFunction = cEase };
-                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, dAnimaton, HandoffBehavior.Compose);
+                        DoubleAnimation daLineWidth = new DoubleAnimation((float)sRestoreSize.Width / (float)pNewSize.X * fLineWidth, TimeSpan.FromMilliseconds(fDurationTime)) { EasingFunction = cEase };
+                        PolygonShape.BeginAnimation(Polyline.StrokeThicknessProperty, daLineWidth, HandoffBehavior.Compose);
                     }
                 }
             }

@@ -571,9 +571,9 @@ namespace QuavaRio
         public byte[] GetOriginalPreviewByte()
         {
             // Re-encodes as JPEG, whatever format the stored preview uses.
-            Bitmap oringalBmp = GetOriginalPreview();
+            Bitmap bmpOriginal = GetOriginalPreview();
             MemoryStream ms = new MemoryStream();
-            oringalBmp.Save(ms, ImageFormat.Jpeg);
+            bmpOriginal.Save(ms, ImageFormat.Jpeg);
             return ms.ToArray();
         }
 

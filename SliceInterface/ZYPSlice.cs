@@ -258,7 +258,7 @@ namespace SliceInterface
                     // 256 tile, instead of being read directly.
                     if (iLevel > 9 && iLevel < 12)//10,11级图合并
                     {
-                        msTile0 = MergeSamllTile(listFluorescentInfo[n].iChannel, iLevel, iFlat, iX, iY);
+                        msTile0 = MergeSmallTile(listFluorescentInfo[n].iChannel, iLevel, iFlat, iX, iY);
                     }
                     else
                     {
@@ -277,7 +277,7 @@ namespace SliceInterface
             {
                 if (iLevel > 9 && iLevel < 12)//10,11级图合并
                 {
-                    msTile = MergeSamllTile(iLevel, iFlat, iX, iY);
+                    msTile = MergeSmallTile(iLevel, iFlat, iX, iY);
                 }
                 else
                 {
@@ -311,7 +311,7 @@ namespace SliceInterface
         /// <param name="iFlat"></param>
         /// <param name="iX"></param>
         /// <param name="iY"></param>
-        private MemoryStream MergeSamllTile(int iChannel,int iLevel,int iFlat, int iX, int iY)
+        private MemoryStream MergeSmallTile(int iChannel,int iLevel,int iFlat, int iX, int iY)
         {
             // realcount is 2 for level 10 and 4 for level 11, giving a 512 or 1024 canvas.
             int realcount = (int)Math.Pow(2, iLevel-9);
@@ -353,7 +353,7 @@ namespace SliceInterface
         /// <param name="iFlat"></param>
         /// <param name="iX"></param>
         /// <param name="iY"></param>
-        private MemoryStream MergeSamllTile(int iLevel, int iFlat, int iX, int iY)
+        private MemoryStream MergeSmallTile(int iLevel, int iFlat, int iX, int iY)
         {
             int realcount = (int)Math.Pow(2, iLevel - 9);
             int imgsize = 256 * realcount;
